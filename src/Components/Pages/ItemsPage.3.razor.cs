@@ -16,7 +16,6 @@ using Size = System.Drawing.Size;
 
 namespace VarManager.Components.Pages
 {
-    [Route("/items")]
     public partial class ItemsPage : ComponentBase
     {
         protected List<CollectionDto> collections = new();

@@ -4,10 +4,9 @@ using System.IO;
 using System.Text.Json;
 using System.Linq;
 using System.Threading.Tasks;
+using VarManager.Components.Components;
 using VarManager.Services;
 using VarManager.Shared.dto;
-using VarManager.Database.DataAccess;
-using VarManager.Shared.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
@@ -16,7 +15,6 @@ using System.IO.Compression;
 
 namespace VarManager.Components.Pages
 {
-    [Route("/items")]
     public partial class ItemsPage
     {
         private async Task BuildDependenciesForItemAsync(ItemDto currentItem, List<DependencyInfo> deps)
@@ -1014,5 +1012,1033 @@ namespace VarManager.Components.Pages
                 ExcludedWords.Remove(existing);
             }
         }
+
+        #region page state
+
+        [Inject] private SqliteDbService Db { get; set; } = default!;
+
+        /// <summary>
+        /// The profile to open, from /items?instanceId=N as StartPage navigates.
+        /// </summary>
+        [SupplyParameterFromQuery] public int? instanceId { get; set; }
+
+        private VamInstanceDto? activeInstance;
+
+        private ItemList? allItemsList;
+        private ItemList? collectionItemsList;
+
+        protected bool allItemsFavoritesOnly;
+        protected string allItemsCreatorFilter = string.Empty;
+        protected string allItemsDisplayNameFilter = string.Empty;
+        protected bool allItemsSortDescending;
+        protected bool allItemsFilterHasImage;
+        protected bool allItemsFilterIsPerson;
+        protected bool allItemsFilterIsHair;
+        protected bool allItemsFilterIsTexture;
+        protected bool allItemsFilterIsClothing;
+        protected bool allItemsFilterIsScene;
+        protected bool allItemsFilterIsAtom;
+        protected bool allItemsFilterIsImage;
+        protected string allItemsTagFilterText = string.Empty;
+        protected bool allItemsTagFilterUseAnd;
+
+        protected bool collectionFavoritesOnly;
+        protected string collectionCreatorFilter = string.Empty;
+        protected string collectionDisplayNameFilter = string.Empty;
+        protected bool collectionSortDescending;
+        protected bool collectionFilterHasImage;
+        protected bool collectionFilterIsPerson;
+        protected bool collectionFilterIsHair;
+        protected bool collectionFilterIsTexture;
+        protected bool collectionFilterIsClothing;
+        protected bool collectionFilterIsScene;
+        protected bool collectionFilterIsAtom;
+        protected bool collectionFilterIsImage;
+        protected string collectionTagFilterText = string.Empty;
+        protected bool collectionTagFilterUseAnd;
+
+        protected override async Task OnInitializedAsync()
+        {
+            if (instanceId.HasValue)
+                activeInstance = await Db.GetVamInstanceByIdAsync(instanceId.Value);
+
+            allCreators = await Db.GetAllCreatorsAsync();
+            await LoadCollectionsAsync();
+        }
+
+        private async Task RefreshListsAsync()
+        {
+            await ApplyAllItemsFiltersAsync();
+            await ApplyCollectionFiltersAsync();
+            StateHasChanged();
+        }
+
+        #endregion
+
+        #region collections
+
+        protected int? selectedCollectionId;
+        protected int? appendCollectionId;
+        private bool showNewCollectionModal;
+        private string newCollectionName = string.Empty;
+        private bool showDeleteCollectionConfirm;
+        private int? collectionIdPendingDelete;
+        private string? collectionNamePendingDelete;
+
+        protected async Task LoadCollectionsAsync()
+        {
+            collections = await Db.GetAllCollectionsAsync();
+            alwaysActiveCollectionIds = collections.Where(c => c.IsAlwaysActive).Select(c => c.Id).ToHashSet();
+            await ReloadActiveCollectionAsync();
+        }
+
+        /// <summary>
+        /// Reloads the ids of the selected collection's items and refreshes both lists.
+        /// </summary>
+        private async Task ReloadActiveCollectionAsync()
+        {
+            activeCollectionItemIds = selectedCollectionId.HasValue
+                ? (await Db.GetCollectionItemIdsAsync(selectedCollectionId.Value)).ToHashSet()
+                : new HashSet<int>();
+            await RefreshListsAsync();
+        }
+
+        protected async Task OnCollectionChanged(ChangeEventArgs e)
+        {
+            // The empty option fails the parse and clears the selection.
+            selectedCollectionId = int.TryParse(e.Value?.ToString(), out var id) ? id : null;
+            selectedCollectionItemIds = new HashSet<int>();
+            await ReloadActiveCollectionAsync();
+        }
+
+        protected string GetSelectedCollectionName()
+            => collections.FirstOrDefault(c => c.Id == selectedCollectionId)?.Name ?? string.Empty;
+
+        protected void ShowNewCollectionModal()
+        {
+            newCollectionName = string.Empty;
+            showNewCollectionModal = true;
+        }
+
+        protected bool CanCreateCollection => !string.IsNullOrWhiteSpace(newCollectionName);
+
+        protected async Task CreateCollectionAsync()
+        {
+            if (!CanCreateCollection)
+                return;
+
+            selectedCollectionId = await Db.CreateCollectionAsync(newCollectionName.Trim());
+            selectedCollectionItemIds = new HashSet<int>();
+            CancelNewCollection();
+            await LoadCollectionsAsync();
+        }
+
+        protected void CancelNewCollection()
+        {
+            showNewCollectionModal = false;
+            newCollectionName = string.Empty;
+        }
+
+        protected void ShowDeleteCollectionConfirm()
+        {
+            if (!selectedCollectionId.HasValue)
+                return;
+
+            collectionIdPendingDelete = selectedCollectionId;
+            collectionNamePendingDelete = GetSelectedCollectionName();
+            showDeleteCollectionConfirm = true;
+        }
+
+        protected void CancelDeleteCollection()
+        {
+            showDeleteCollectionConfirm = false;
+            collectionIdPendingDelete = null;
+            collectionNamePendingDelete = null;
+        }
+
+        protected bool IsCollectionAlwaysActive(int collectionId) => alwaysActiveCollectionIds.Contains(collectionId);
+
+        protected async Task ToggleCollectionAlwaysActiveAsync(int collectionId, bool isAlwaysActive)
+        {
+            await Db.SetCollectionAlwaysActiveAsync(collectionId, isAlwaysActive);
+            await LoadCollectionsAsync();
+        }
+
+        /// <summary>
+        /// The column that already sorts the list flips its direction; another column sorts ascending.
+        /// </summary>
+        protected async Task SotrBy(string column, bool isAllList)
+        {
+            if (isAllList)
+            {
+                allItemsSortDescending = allItemsSortBy == column && !allItemsSortDescending;
+                allItemsSortBy = column;
+                await ApplyAllItemsFiltersAsync();
+            }
+            else
+            {
+                collectionSortDescending = collectionSortBy == column && !collectionSortDescending;
+                collectionSortBy = column;
+                await ApplyCollectionFiltersAsync();
+            }
+        }
+
+        /// <summary>
+        /// Up to 10 tags containing the text, ignoring case, that are not selected yet; none for blank text.
+        /// </summary>
+        private async Task<List<tagDto>> SuggestFilterTagsAsync(string? text, List<tagDto> selectedTags)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+                return new List<tagDto>();
+
+            var found = await Db.SearchTagsAsync(text.Trim(), 10 + selectedTags.Count);
+            return found.Where(t => selectedTags.All(s => s.Id != t.Id)).Take(10).ToList();
+        }
+
+        private async Task SelectFilterTagAsync(tagDto tag, bool isAllList)
+        {
+            var selectedTags = isAllList ? allItemsSelectedTags : collectionSelectedTags;
+            if (selectedTags.All(t => t.Id != tag.Id))
+                selectedTags.Add(tag);
+
+            if (isAllList)
+            {
+                allItemsTagFilterText = string.Empty;
+                allItemsTagFilterSuggestions = new List<tagDto>();
+                await ApplyAllItemsFiltersAsync();
+            }
+            else
+            {
+                collectionTagFilterText = string.Empty;
+                collectionTagFilterSuggestions = new List<tagDto>();
+                await ApplyCollectionFiltersAsync();
+            }
+        }
+
+        protected async Task OnAllItemsTagFilterInputChangedAsync(ChangeEventArgs e)
+            => allItemsTagFilterSuggestions = await SuggestFilterTagsAsync(e.Value?.ToString(), allItemsSelectedTags);
+
+        protected async Task OnCollectionTagFilterInputChangedAsync(ChangeEventArgs e)
+            => collectionTagFilterSuggestions = await SuggestFilterTagsAsync(e.Value?.ToString(), collectionSelectedTags);
+
+        protected Task OnAllItemsTagFilterSuggestionClickedAsync(tagDto tag) => SelectFilterTagAsync(tag, true);
+
+        protected Task OnCollectionTagFilterSuggestionClickedAsync(tagDto tag) => SelectFilterTagAsync(tag, false);
+
+        protected async Task OnAllItemsTagFilterKeyDownAsync(KeyboardEventArgs e)
+        {
+            if (e.Key == "Enter" && allItemsTagFilterSuggestions.Count > 0)
+                await SelectFilterTagAsync(allItemsTagFilterSuggestions[0], true);
+        }
+
+        protected async Task OnCollectionTagFilterKeyDownAsync(KeyboardEventArgs e)
+        {
+            if (e.Key == "Enter" && collectionTagFilterSuggestions.Count > 0)
+                await SelectFilterTagAsync(collectionTagFilterSuggestions[0], false);
+        }
+
+        protected async Task RemoveAllItemsFilterTagAsync(tagDto tag)
+        {
+            allItemsSelectedTags.RemoveAll(t => t.Id == tag.Id);
+            await ApplyAllItemsFiltersAsync();
+        }
+
+        protected async Task RemoveCollectionFilterTagAsync(tagDto tag)
+        {
+            collectionSelectedTags.RemoveAll(t => t.Id == tag.Id);
+            await ApplyCollectionFiltersAsync();
+        }
+
+        protected async Task OnAllItemsSelectionChanged(HashSet<int> ids)
+        {
+            selectedAllItemIds = ids;
+            await ShowPreviewAsync(ids, true);
+        }
+
+        protected async Task OnCollectionItemsSelectionChanged(HashSet<int> ids)
+        {
+            selectedCollectionItemIds = ids;
+            await ShowPreviewAsync(ids, false);
+        }
+
+        protected bool CanAddSelected
+            => selectedCollectionId.HasValue && selectedAllItemIds.Any(id => !activeCollectionItemIds.Contains(id));
+
+        protected bool CanRemoveSelected
+            => selectedCollectionId.HasValue && selectedCollectionItemIds.Any(id => activeCollectionItemIds.Contains(id));
+
+        private async Task AddToActiveCollectionAsync(IEnumerable<int> itemIds)
+        {
+            if (!selectedCollectionId.HasValue)
+                return;
+
+            await Db.AddItemsToCollectionAsync(selectedCollectionId.Value, itemIds.ToList());
+            await ReloadActiveCollectionAsync();
+        }
+
+        private async Task RemoveFromActiveCollectionAsync(IEnumerable<int> itemIds)
+        {
+            if (!selectedCollectionId.HasValue)
+                return;
+
+            await Db.RemoveItemsFromCollectionAsync(selectedCollectionId.Value, itemIds.ToList());
+            await ReloadActiveCollectionAsync();
+        }
+
+        protected Task AddSelectedToActiveCollectionAsync() => AddToActiveCollectionAsync(selectedAllItemIds);
+
+        protected Task OnAllItemsEnterKeyAsync(HashSet<int> ids) => AddToActiveCollectionAsync(ids);
+
+        protected Task OnAllItemsDoubleClick(ItemDto item) => AddToActiveCollectionAsync(new[] { item.Id });
+
+        protected Task RemoveSelectedFromActiveCollectionAsync() => RemoveFromActiveCollectionAsync(selectedCollectionItemIds);
+
+        protected Task OnCollectionItemsEnterKeyAsync(HashSet<int> ids) => RemoveFromActiveCollectionAsync(ids);
+
+        protected Task OnCollectionItemsDoubleClick(ItemDto item) => RemoveFromActiveCollectionAsync(new[] { item.Id });
+
+        protected async Task AppendSelectedCollectionToActiveAsync()
+        {
+            if (!appendCollectionId.HasValue)
+                return;
+
+            await AddToActiveCollectionAsync(await Db.GetCollectionItemIdsAsync(appendCollectionId.Value));
+        }
+
+        #endregion
+
+        #region scan
+
+        private bool isScanSettingsOpen;
+        private bool isScanning;
+        private ScanDialogAction pendingScanAction = ScanDialogAction.None;
+        private bool ScanTextures = false;
+        private bool FullDependencyRefresh = false;
+        private string scanStatus = string.Empty;
+
+        /// <summary>
+        /// Items by lower-cased (creator, package); built when a scan starts, null outside a scan.
+        /// </summary>
+        private Dictionary<(string, string), List<ItemDto>>? _itemsByCreatorPackage;
+
+        protected bool CanScan => activeInstance != null && !isScanning;
+
+        protected void OpenScanSettingsForScan() => OpenScanSettings(ScanDialogAction.ScanFiles);
+
+        protected void OpenScanSettingsForRescan() => OpenScanSettings(ScanDialogAction.RescanImages);
+
+        protected void OpenScanSettingsForCollectionRescan() => OpenScanSettings(ScanDialogAction.RescanActiveCollectionImages);
+
+        private void OpenScanSettings(ScanDialogAction action)
+        {
+            pendingScanAction = action;
+            isScanSettingsOpen = true;
+        }
+
+        protected void CloseScanSettings()
+        {
+            isScanSettingsOpen = false;
+            pendingScanAction = ScanDialogAction.None;
+        }
+
+        protected async Task ConfirmScanSettingsAsync()
+        {
+            var action = pendingScanAction;
+            CloseScanSettings();
+
+            if (action == ScanDialogAction.ScanFiles)
+                await ScanFilesAsync();
+            else if (action == ScanDialogAction.RescanImages)
+                await RebuildImagesAsync(await Db.GetAllItemsAsync());
+            else if (action == ScanDialogAction.RescanActiveCollectionImages)
+                await RebuildImagesAsync((await Db.GetAllItemsAsync()).Where(i => activeCollectionItemIds.Contains(i.Id)).ToList());
+        }
+
+        /// <summary>
+        /// The parsed meta.json of a .var, or null when the file or its meta.json can't be read.
+        /// </summary>
+        private static async Task<JsonDocument?> ReadMetaJsonAsync(string varPath)
+        {
+            try
+            {
+                using var archive = ZipFile.OpenRead(varPath);
+                var entry = archive.GetEntry("meta.json");
+                if (entry == null)
+                    return null;
+
+                using var stream = entry.Open();
+                var doc = await JsonDocument.ParseAsync(stream);
+                if (doc.RootElement.ValueKind == JsonValueKind.Object)
+                    return doc;
+
+                doc.Dispose();
+                return null;
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException or JsonException or UnauthorizedAccessException)
+            {
+                return null;
+            }
+        }
+
+        private async Task ScanFilesAsync()
+        {
+            if (!CanScan)
+                return;
+
+            isScanning = true;
+            int added = 0, skipped = 0;
+            var addedItems = new List<ItemDto>();
+            try
+            {
+                _itemsByCreatorPackage = (await Db.GetAllItemsAsync())
+                    .GroupBy(i => (i.CreatorName.ToLowerInvariant(), i.PackageName.ToLowerInvariant()))
+                    .ToDictionary(g => g.Key, g => g.ToList());
+
+                var addonDir = Path.Combine(activeInstance!.VamPath, "AddonPackages");
+                var files = Directory.Exists(addonDir)
+                    ? Directory.GetFiles(addonDir, "*.var", SearchOption.AllDirectories).Where(f => !IsSymlink(f)).ToList()
+                    : new List<string>();
+
+                for (int n = 0; n < files.Count; n++)
+                {
+                    scanStatus = $"Scanning {n + 1}/{files.Count}: {Path.GetFileName(files[n])}";
+                    StateHasChanged();
+
+                    var item = await ScanVarFileAsync(files[n]);
+                    if (item == null)
+                    {
+                        skipped++;
+                        continue;
+                    }
+
+                    added++;
+                    addedItems.Add(item);
+                }
+
+                if (RefreshItemDependencies)
+                {
+                    var toRefresh = FullDependencyRefresh
+                        ? (await Db.GetAllItemsAsync()).Where(i => File.Exists(i.VarPath)).ToList()
+                        : addedItems;
+                    foreach (var item in toRefresh)
+                        await RefreshItemDependenciesAsync(item);
+                }
+
+                scanStatus = $"Scan done: {added} added, {skipped} skipped";
+            }
+            finally
+            {
+                _itemsByCreatorPackage = null;
+                isScanning = false;
+            }
+
+            allCreators = await Db.GetAllCreatorsAsync();
+            await RefreshListsAsync();
+        }
+
+        /// <summary>
+        /// Stores one .var: the item (filling a placeholder of the same creator, package and version in place),
+        /// its images and placeholders for its missing dependencies. Null when it has no readable meta.json.
+        /// </summary>
+        private async Task<ItemDto?> ScanVarFileAsync(string varPath)
+        {
+            using var doc = await ReadMetaJsonAsync(varPath);
+            if (doc == null)
+                return null;
+
+            var root = doc.RootElement;
+            var item = CreateItemFromMetaJson(root, varPath);
+            if (item == null)
+                return null;
+
+            item.VarPath = MoveVarToDatabase(varPath, item);
+
+            var key = (item.CreatorName.ToLowerInvariant(), item.PackageName.ToLowerInvariant());
+            if (!_itemsByCreatorPackage!.TryGetValue(key, out var known))
+                _itemsByCreatorPackage[key] = known = new List<ItemDto>();
+
+            var placeholder = known.FirstOrDefault(i => !i.IsExisting && string.Equals(i.Version, item.Version, StringComparison.OrdinalIgnoreCase));
+            if (placeholder != null)
+            {
+                item.Id = placeholder.Id;
+                await Db.UpdateItemAsync(item);
+                known.Remove(placeholder);
+            }
+            else
+            {
+                item.Id = await Db.CreateItemAsync(item);
+            }
+            known.Add(item);
+
+            await ExtractAndStoreImagesAsync(item.VarPath, ExtractImagePaths(root), item);
+            await ProcessDependenciesAsync(root);
+            return item;
+        }
+
+        private async Task RefreshItemDependenciesAsync(ItemDto item)
+        {
+            using var doc = await ReadMetaJsonAsync(item.VarPath!);
+            if (doc == null)
+                return;
+
+            var deps = new List<DependencyInfo>();
+            CollectDependencies(doc.RootElement, deps);
+            await BuildDependenciesForItemAsync(item, deps);
+            await Db.SetItemDependenciesAsync(item.Id, item.Dependencies);
+        }
+
+        /// <summary>
+        /// Deletes the image rows and thumbnails of each package whose .var exists and extracts them again
+        /// with the current settings.
+        /// </summary>
+        private async Task RebuildImagesAsync(List<ItemDto> items)
+        {
+            if (!CanScan)
+                return;
+
+            isScanning = true;
+            try
+            {
+                var withVar = items.Where(i => File.Exists(i.VarPath)).ToList();
+                for (int n = 0; n < withVar.Count; n++)
+                {
+                    var item = withVar[n];
+                    scanStatus = $"Rebuilding images {n + 1}/{withVar.Count}: {item.DisplayName}";
+                    StateHasChanged();
+
+                    foreach (var image in await Db.GetImagesForItemAsync(item.Id))
+                    {
+                        if (File.Exists(image.Path))
+                            File.Delete(image.Path);
+                    }
+                    await Db.DeleteImagesForItemAsync(item.Id);
+
+                    using var doc = await ReadMetaJsonAsync(item.VarPath!);
+                    var imagePaths = doc == null ? new List<string>() : ExtractImagePaths(doc.RootElement);
+                    await ExtractAndStoreImagesAsync(item.VarPath!, imagePaths, item);
+                }
+
+                scanStatus = $"Images rebuilt for {withVar.Count} packages";
+            }
+            finally
+            {
+                isScanning = false;
+            }
+
+            await RefreshListsAsync();
+        }
+
+        private static string[] SplitVarFileName(string path)
+        {
+            var parts = Path.GetFileNameWithoutExtension(path).Split('.');
+            return parts.Length < 3 ? Array.Empty<string>() : parts;
+        }
+
+        /// <summary>
+        /// "Creator.Package.Version.var" gives "Creator"; a name with fewer than three parts gives "".
+        /// </summary>
+        private static string ExtractCreatorFromVarPath(string path) => SplitVarFileName(path).FirstOrDefault() ?? string.Empty;
+
+        private static string ExtractVersionFromVarPath(string path) => SplitVarFileName(path).LastOrDefault() ?? string.Empty;
+
+        /// <summary>
+        /// Among existing items if there are any, else among all: the highest whole-number version; with none, the last.
+        /// </summary>
+        private static ItemDto? SelectLatestVersionItem(List<ItemDto> candidates)
+        {
+            var pool = candidates.Where(c => c.IsExisting).ToList();
+            if (pool.Count == 0)
+                pool = candidates;
+
+            ItemDto? latest = null;
+            int latestVersion = int.MinValue;
+            foreach (var candidate in pool)
+            {
+                if (int.TryParse(candidate.Version, out var version) && version > latestVersion)
+                {
+                    latest = candidate;
+                    latestVersion = version;
+                }
+            }
+
+            return latest ?? pool.LastOrDefault();
+        }
+
+        private static void ComputeImageFlags(string entryPath, out bool isPerson, out bool isHair, out bool isTexture,
+            out bool isClothing, out bool isScene, out bool isAtom, out bool isImage)
+        {
+            var path = entryPath.Replace('\\', '/');
+            bool Under(string folder) => path.StartsWith(folder, StringComparison.OrdinalIgnoreCase);
+
+            isScene = Under("Saves/scene/");
+            isPerson = Under("Custom/Atom/Person/");
+            isHair = Under("Custom/Hair/") || Under("Custom/Atom/Person/Hair/");
+            isClothing = Under("Custom/Clothing/") || Under("Custom/Atom/Person/Clothing/");
+            isTexture = Under("Custom/Textures/") || Under("Custom/Atom/Person/Textures/");
+            isAtom = Under("Custom/Atom/") && !isPerson;
+            isImage = Under("Custom/Images/");
+        }
+
+        private static string GetCategoryFolderFor(string entryPath)
+        {
+            ComputeImageFlags(entryPath, out var isPerson, out var isHair, out var isTexture, out var isClothing,
+                out var isScene, out _, out _);
+
+            if (isScene) return "Scenes";
+            if (isTexture) return "Textures";
+            if (isHair) return "Hair";
+            if (isClothing) return "Clothing";
+            if (isPerson) return "Person";
+            return string.Empty;
+        }
+
+        private bool IsAcceptableImageEntry(string path)
+        {
+            if (!AllowedImageExts.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase))
+                return false;
+
+            ComputeImageFlags(path, out _, out _, out var isTexture, out _, out _, out _, out _);
+            if (isTexture && !ScanTextures)
+                return false;
+
+            if (ExcludedWords.Any(w => path.Contains(w, StringComparison.OrdinalIgnoreCase)))
+                return false;
+
+            var name = Path.GetFileNameWithoutExtension(path);
+            if (ExcludedEndings.Any(e => name.EndsWith(e, StringComparison.OrdinalIgnoreCase)))
+                return false;
+
+            // For example "skin_N".
+            return !(ExcludeSingleCharSuffixEnding && name.Length >= 2 && name[^2] == '_');
+        }
+
+        #endregion
+
+        #region dependencies and deploy
+
+        private bool isMissingDepsDialogOpen;
+        private bool showDependencyTreeModal;
+        private DependencyTreeNode? dependencyTreeRoot;
+        private bool showDeployToast;
+        private string deployToastMessage = string.Empty;
+
+        protected Task ActivateDependenciesForActiveCollectionAsync()
+            => ActivateDependenciesAsync(activeCollectionItemIds.ToList(), dependencyActivationDepth);
+
+        protected Task ActivateDependenciesForActiveItemsAsync()
+            => ActivateDependenciesAsync(selectedCollectionItemIds.ToList(), dependencyActivationDepthForItems);
+
+        /// <summary>
+        /// Follows Dependencies from the start items for the given number of levels: every existing dependency
+        /// joins the active collection, every placeholder goes once into lastMissingDependencies.
+        /// </summary>
+        private async Task ActivateDependenciesAsync(List<int> startIds, int depth)
+        {
+            if (!selectedCollectionId.HasValue)
+                return;
+
+            lastMissingDependencies = new List<ItemDto>();
+            var found = new List<int>();
+            var seen = new HashSet<int>(startIds);
+            var level = startIds;
+            for (int d = 0; d < depth && level.Count > 0; d++)
+            {
+                var next = new List<int>();
+                foreach (var id in level)
+                {
+                    var item = await Db.GetItemByIdAsync(id);
+                    foreach (var depId in item?.Dependencies.Where(seen.Add).ToList() ?? new List<int>())
+                    {
+                        var dep = await Db.GetItemByIdAsync(depId);
+                        if (dep == null)
+                            continue;
+                        if (dep.IsExisting)
+                            next.Add(depId);
+                        else
+                            lastMissingDependencies.Add(dep);
+                    }
+                }
+                found.AddRange(next);
+                level = next;
+            }
+
+            await Db.AddItemsToCollectionAsync(selectedCollectionId.Value, found);
+            isMissingDepsDialogOpen = lastMissingDependencies.Count > 0;
+            await ReloadActiveCollectionAsync();
+        }
+
+        protected void CloseMissingDepsDialog() => isMissingDepsDialogOpen = false;
+
+        protected string BuildHubSearchUrl(ItemDto dep, searchProvider provider)
+        {
+            var query = Uri.EscapeDataString($"{dep.CreatorName}.{dep.PackageName}");
+            return provider switch
+            {
+                searchProvider.vamHub => $"https://hub.virtamate.com/search/?q={query}",
+                searchProvider.duckduckgo => $"https://duckduckgo.com/?q={query}",
+                _ => $"https://www.google.com/search?q={query}"
+            };
+        }
+
+        protected async Task ShowDependencyTreeForSelectedItemAsync(int itemId)
+        {
+            var item = await Db.GetItemByIdAsync(itemId);
+            if (item == null)
+                return;
+
+            dependencyTreeRoot = await BuildDependencyNodeAsync(item, new HashSet<int>());
+            showDependencyTreeModal = true;
+        }
+
+        /// <summary>
+        /// An item already on the path from the root is not expanded again, so a cycle ends.
+        /// </summary>
+        private async Task<DependencyTreeNode> BuildDependencyNodeAsync(ItemDto item, HashSet<int> path)
+        {
+            var node = new DependencyTreeNode { Item = item };
+            if (!path.Add(item.Id))
+                return node;
+
+            foreach (var depId in item.Dependencies)
+            {
+                var dep = await Db.GetItemByIdAsync(depId);
+                if (dep != null)
+                    node.Children.Add(await BuildDependencyNodeAsync(dep, path));
+            }
+
+            path.Remove(item.Id);
+            return node;
+        }
+
+        private RenderFragment RenderDependencyNode(DependencyTreeNode node) => builder =>
+        {
+            builder.OpenElement(0, "ul");
+            builder.OpenElement(1, "li");
+            builder.AddContent(2, $"{node.Item.DisplayName} {node.Item.Version}{(node.Item.IsExisting ? "" : " (missing)")}");
+            foreach (var child in node.Children)
+                builder.AddContent(3, RenderDependencyNode(child));
+            builder.CloseElement();
+            builder.CloseElement();
+        };
+
+        protected void CloseDependencyTreeModal()
+        {
+            showDependencyTreeModal = false;
+            dependencyTreeRoot = null;
+        }
+
+        protected bool CanActivateCollection
+            => activeInstance != null && (selectedCollectionId.HasValue || alwaysActiveCollectionIds.Count > 0);
+
+        /// <summary>
+        /// Replaces the links in the game's package folder by links to the .var files of the active collection
+        /// and of every always-active collection.
+        /// </summary>
+        protected async Task ActivateCollectionAsync()
+        {
+            if (!CanActivateCollection)
+                return;
+
+            var addonDir = Path.Combine(activeInstance!.VamPath, "AddonPackages");
+            Directory.CreateDirectory(addonDir);
+            foreach (var link in Directory.GetFiles(addonDir, "*.var", SearchOption.AllDirectories).Where(IsSymlink))
+                File.Delete(link);
+
+            var ids = new HashSet<int>(activeCollectionItemIds);
+            foreach (var collectionId in alwaysActiveCollectionIds)
+                ids.UnionWith(await Db.GetCollectionItemIdsAsync(collectionId));
+
+            var linked = new List<int>();
+            foreach (var id in ids)
+            {
+                var item = await Db.GetItemByIdAsync(id);
+                if (item == null || !File.Exists(item.VarPath))
+                    continue;
+
+                // A name taken by a real file is left alone.
+                var linkPath = Path.Combine(addonDir, Path.GetFileName(item.VarPath));
+                if (File.Exists(linkPath))
+                    continue;
+
+                File.CreateSymbolicLink(linkPath, item.VarPath);
+                linked.Add(id);
+            }
+
+            await Db.SetActivatedItemsAsync(linked);
+            ShowToast($"Deployed {linked.Count} packages");
+        }
+
+        private void ShowToast(string message)
+        {
+            deployToastMessage = message;
+            showDeployToast = true;
+            StateHasChanged();
+            _ = HideToastLaterAsync();
+        }
+
+        private async Task HideToastLaterAsync()
+        {
+            await Task.Delay(3000);
+            showDeployToast = false;
+            await InvokeAsync(StateHasChanged);
+        }
+
+        #endregion
+
+        #region preview, tags and favourites
+
+        private PreviewSource previewSource = PreviewSource.None;
+        private Virtualize<PreviewItem>? previewVirtualize;
+        private bool previewFilterHasImage;
+        private bool previewFilterIsPerson;
+        private bool previewFilterIsHair;
+        private bool previewFilterIsTexture;
+        private bool previewFilterIsClothing;
+        private bool previewFilterIsScene;
+        private bool previewFilterIsAtom;
+        private bool previewFilterIsImage;
+        private bool isPreviewOverlayOpen;
+        private bool isImageOverlayOpen;
+        private string? overlayImageSrc;
+        private int? tagEditorItemId;
+        private bool isSavingTag;
+        private bool isBulkTagModalOpen;
+        private bool focusBulkTagInput;
+        private ElementReference bulkTagInputRef;
+        private BulkTagSourceList bulkTagSourceList = BulkTagSourceList.None;
+        private int? previewAddDropdownItemId;
+
+        protected override async Task OnAfterRenderAsync(bool firstRender)
+        {
+            if (focusBulkTagInput)
+            {
+                focusBulkTagInput = false;
+                await bulkTagInputRef.FocusAsync();
+            }
+        }
+
+        /// <summary>
+        /// Builds the cards and, with Have Image, drops the cards that the image filters leave empty.
+        /// </summary>
+        private async Task ShowPreviewAsync(IEnumerable<int> ids, bool fromAllItems)
+        {
+            await BuildPreviewAsync(ids, fromAllItems);
+            if (previewFilterHasImage && previewItems.RemoveAll(p => !FilterPreviewImages(p.Images).Any()) > 0 && previewVirtualize != null)
+                await previewVirtualize.RefreshDataAsync();
+        }
+
+        /// <summary>
+        /// Every image while no type box is checked, else the images with any checked flag.
+        /// </summary>
+        private IEnumerable<ImageRowDto> FilterPreviewImages(IEnumerable<ImageRowDto> images)
+        {
+            if (!(previewFilterIsPerson || previewFilterIsHair || previewFilterIsTexture || previewFilterIsClothing
+                  || previewFilterIsScene || previewFilterIsAtom || previewFilterIsImage))
+                return images;
+
+            return images.Where(i => (previewFilterIsPerson && i.IsPerson) || (previewFilterIsHair && i.IsHair)
+                || (previewFilterIsTexture && i.IsTexture) || (previewFilterIsClothing && i.IsClothing)
+                || (previewFilterIsScene && i.IsScene) || (previewFilterIsAtom && i.IsAtom) || (previewFilterIsImage && i.IsImage));
+        }
+
+        /// <summary>
+        /// Rebuilds the cards from the current selection of the list the preview came from.
+        /// </summary>
+        protected Task OnPreviewFiltersChangedAsync()
+            => previewSource == PreviewSource.Collection
+                ? ShowPreviewAsync(selectedCollectionItemIds, false)
+                : ShowPreviewAsync(selectedAllItemIds, true);
+
+        private async Task RefreshPreviewAndListsAsync()
+        {
+            await OnPreviewFiltersChangedAsync();
+            await RefreshListsAsync();
+        }
+
+        protected void OpenPreviewOverlay() => isPreviewOverlayOpen = true;
+
+        protected void ClosePreviewOverlay() => isPreviewOverlayOpen = false;
+
+        protected Task OnPreviewThumbOpenFull((ItemDto item, ImageRowDto image) thumb) => OpenImageOverlayAsync(thumb.item, thumb.image);
+
+        protected void CloseImageOverlay()
+        {
+            isImageOverlayOpen = false;
+            overlayImageSrc = null;
+        }
+
+        protected void StartAddTag(ItemDto item)
+        {
+            tagEditorItemId = item.Id;
+            tagInputText = string.Empty;
+            tagSuggestions = new List<tagDto>();
+        }
+
+        protected bool IsTagEditorOpenFor(ItemDto item) => tagEditorItemId == item.Id;
+
+        protected void CloseTagEditor()
+        {
+            tagEditorItemId = null;
+            tagInputText = string.Empty;
+            tagSuggestions = new List<tagDto>();
+        }
+
+        protected async Task OnTagInputChangedAsync(ChangeEventArgs e)
+        {
+            tagInputText = e.Value?.ToString() ?? string.Empty;
+            bulkTagSuggestionIndex = -1;
+            tagSuggestions = string.IsNullOrWhiteSpace(tagInputText)
+                ? new List<tagDto>()
+                : await Db.SearchTagsAsync(tagInputText.Trim(), 10);
+        }
+
+        /// <summary>
+        /// Puts the tag of that name (the stored one ignoring case, else a new one) once on each item.
+        /// </summary>
+        private async Task PutTagOnItemsAsync(string tagName, IEnumerable<int> itemIds)
+        {
+            if (string.IsNullOrWhiteSpace(tagName) || isSavingTag)
+                return;
+
+            isSavingTag = true;
+            try
+            {
+                var tag = await Db.GetOrCreateTagAsync(tagName);
+                await Db.AddTagToItemsAsync(tag.Id, itemIds.ToList());
+            }
+            finally
+            {
+                isSavingTag = false;
+            }
+        }
+
+        protected async Task AddTagToItemAsync(ItemDto item)
+        {
+            if (string.IsNullOrWhiteSpace(tagInputText))
+                return;
+
+            await PutTagOnItemsAsync(tagInputText, new[] { item.Id });
+            CloseTagEditor();
+            await RefreshPreviewAndListsAsync();
+        }
+
+        protected async Task OnTagSuggestionClickedAsync(tagDto tag, ItemDto item)
+        {
+            tagInputText = tag.Tag;
+            await AddTagToItemAsync(item);
+        }
+
+        protected async Task OnTagInputKeyDownAsync(KeyboardEventArgs e, ItemDto item)
+        {
+            if (e.Key == "Enter")
+                await AddTagToItemAsync(item);
+            else if (e.Key == "Escape")
+                CloseTagEditor();
+        }
+
+        protected async Task RemoveTagFromItemAsync(ItemDto item, tagDto tag)
+        {
+            await Db.RemoveTagFromItemAsync(item.Id, tag.Id);
+            await RefreshPreviewAndListsAsync();
+        }
+
+        protected void OnAllItemsAddTagKeyAsync(HashSet<int> ids) => OpenBulkTagModal(ids, BulkTagSourceList.AllItems);
+
+        protected void OnCollectionItemsAddTagKeyAsync(HashSet<int> ids) => OpenBulkTagModal(ids, BulkTagSourceList.CollectionItems);
+
+        private void OpenBulkTagModal(HashSet<int> ids, BulkTagSourceList source)
+        {
+            bulkTagItemIds = new HashSet<int>(ids);
+            bulkTagSourceList = source;
+            CloseTagEditor();
+            bulkTagSuggestionIndex = -1;
+            isBulkTagModalOpen = true;
+            // The input exists only after the next render, so OnAfterRenderAsync focuses it.
+            focusBulkTagInput = true;
+        }
+
+        protected async Task OnBulkTagInputKeyDownAsync(KeyboardEventArgs e)
+        {
+            if (e.Key == "ArrowDown" && tagSuggestions.Count > 0)
+            {
+                bulkTagSuggestionIndex = Math.Min(bulkTagSuggestionIndex + 1, tagSuggestions.Count - 1);
+            }
+            else if (e.Key == "ArrowUp")
+            {
+                bulkTagSuggestionIndex = Math.Max(bulkTagSuggestionIndex - 1, -1);
+            }
+            else if (e.Key == "Enter")
+            {
+                if (bulkTagSuggestionIndex >= 0 && bulkTagSuggestionIndex < tagSuggestions.Count)
+                    tagInputText = tagSuggestions[bulkTagSuggestionIndex].Tag;
+                await ConfirmBulkTagAsync();
+            }
+            else if (e.Key == "Escape")
+            {
+                await CancelBulkTagAsync();
+            }
+        }
+
+        protected async Task OnBulkTagSuggestionClickedAsync(tagDto tag)
+        {
+            tagInputText = tag.Tag;
+            await ConfirmBulkTagAsync();
+        }
+
+        protected async Task ConfirmBulkTagAsync()
+        {
+            if (string.IsNullOrWhiteSpace(tagInputText))
+                return;
+
+            await PutTagOnItemsAsync(tagInputText, bulkTagItemIds);
+            isBulkTagModalOpen = false;
+            CloseTagEditor();
+            await RefreshPreviewAndListsAsync();
+        }
+
+        protected async Task CancelBulkTagAsync()
+        {
+            isBulkTagModalOpen = false;
+            CloseTagEditor();
+            var list = bulkTagSourceList == BulkTagSourceList.CollectionItems ? collectionItemsList : allItemsList;
+            if (list != null)
+                await list.FocusAsync();
+        }
+
+        private async Task ToggleFavoritesAsync(IEnumerable<int> itemIds)
+        {
+            foreach (var id in itemIds)
+            {
+                var item = await Db.GetItemByIdAsync(id);
+                if (item != null)
+                    await Db.SetItemFavoriteAsync(id, !item.IsFavorite);
+            }
+            await RefreshPreviewAndListsAsync();
+        }
+
+        protected Task OnToggleFavoriteKeyAsyncAll(HashSet<int> ids) => ToggleFavoritesAsync(ids);
+
+        protected Task OnToggleFavoriteKeyAsyncSelected(HashSet<int> ids) => ToggleFavoritesAsync(ids);
+
+        private Task ToggleFavoriteAsync(PreviewItem preview) => ToggleFavoritesAsync(new[] { preview.Item.Id });
+
+        private Task AddPreviewItemToCollectionAsync(PreviewItem preview) => AddToActiveCollectionAsync(new[] { preview.Item.Id });
+
+        private Task RemovePreviewItemFromCollectionAsync(PreviewItem preview) => RemoveFromActiveCollectionAsync(new[] { preview.Item.Id });
+
+        private void TogglePreviewAddDropdown(PreviewItem preview)
+            => previewAddDropdownItemId = previewAddDropdownItemId == preview.Item.Id ? null : preview.Item.Id;
+
+        private bool IsPreviewAddDropdownOpen(PreviewItem preview) => previewAddDropdownItemId == preview.Item.Id;
+
+        private async Task AddPreviewItemToChosenCollectionAsync(PreviewItem preview, int collectionId, string collectionName)
+        {
+            await Db.AddItemsToCollectionAsync(collectionId, new[] { preview.Item.Id });
+            previewAddDropdownItemId = null;
+            ShowToast($"Added {preview.Item.PackageName} to {collectionName}");
+            await ReloadActiveCollectionAsync();
+        }
+
+        #endregion
     }
 }

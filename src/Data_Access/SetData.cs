@@ -1,0 +1,6 @@
+namespace VarManager.Data_Access
+{
+    public class SetData
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace VarManager.Services
+{
+    public class ItemPipeline
+    {
+    }
+}
