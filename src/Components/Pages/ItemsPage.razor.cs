@@ -138,14 +138,9 @@ namespace VarManager.Components.Pages
         {
             try
             {
-                // On platforms other than Windows this always returns false, and any error reading
-                // the attributes also returns false.
-                if (OperatingSystem.IsWindows())
-                {
-                    return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
-                }
-
-                return false;
+                // .NET sets ReparsePoint for symbolic links on every system; any error reading the
+                // attributes returns false.
+                return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
             }
             catch
             {
