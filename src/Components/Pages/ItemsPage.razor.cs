@@ -1398,6 +1398,8 @@ namespace VarManager.Components.Pages
                 {
                     scanStatus = $"Scanning {n + 1}/{files.Count}: {Path.GetFileName(files[n])}";
                     StateHasChanged();
+                    // The database calls finish synchronously, so yield to let the status render.
+                    await Task.Yield();
 
                     var item = await ScanVarFileAsync(files[n]);
                     if (item == null)
@@ -1500,6 +1502,7 @@ namespace VarManager.Components.Pages
                     var item = withVar[n];
                     scanStatus = $"Rebuilding images {n + 1}/{withVar.Count}: {item.DisplayName}";
                     StateHasChanged();
+                    await Task.Yield();
 
                     foreach (var image in await Db.GetImagesForItemAsync(item.Id))
                     {
