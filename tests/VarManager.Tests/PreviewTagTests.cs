@@ -115,7 +115,7 @@ namespace VarManager.Tests
 
             Box("Clothing").Change(true);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha", "Beta" }, CardTitles(page)));
-            Assert.Equal(2, Thumbs("Alpha"));
+            page.WaitForAssertion(() => Assert.Equal(2, Thumbs("Alpha")));
         }
 
         [Fact]
@@ -136,11 +136,11 @@ namespace VarManager.Tests
                 page.Find(".image-overlay-content img").GetAttribute("src")));
 
             page.Find(".image-overlay-content img").Click();
-            Assert.Empty(page.FindAll(".image-overlay-backdrop"));
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".image-overlay-backdrop")));
 
             page.Find(".preview-thumbs img").Click();
             page.WaitForElement(".image-overlay-backdrop").Click();
-            Assert.Empty(page.FindAll(".image-overlay-backdrop"));
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".image-overlay-backdrop")));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using AngleSharp.Dom;
+using VarManager.Components.Components;
 using VarManager.Components.Pages;
 using VarManager.Shared.dto;
 
@@ -106,6 +107,7 @@ namespace VarManager.Tests
             Assert.Equal(2, images.Count);
             Assert.All(images, i => Assert.True(File.Exists(i.Path)));
             Assert.Equal(new[] { "Lib", "Cat", "Scene", "Ann" }, page.FindAll(".item-row .list-item-text").Select(d => d.TextContent));
+            page.WaitForAssertion(() => Assert.Equal(2, page.FindComponent<ItemsFilterToolbar>().Instance.CreatorOptions.Count()));
             page.Find(".creator-filter-arrow").Click();
             Assert.Equal(new[] { "Ann", "Cat" }, page.FindAll(".creator-filter-dropdown-item").Select(b => b.TextContent.Trim()));
         }

@@ -7,6 +7,9 @@ using VarManager.Data_Access;
 using VarManager.Services;
 using VarManager.Shared.dto;
 
+// The pages finish their work on the renderer's thread; tests one at a time keep the waits short.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VarManager.Tests
 {
     /// <summary>
@@ -28,6 +31,7 @@ namespace VarManager.Tests
             Services.AddScoped<ItemPipeline>();
             Services.AddScoped<CollectionTools>();
             JSInterop.Mode = JSRuntimeMode.Loose;
+            DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         }
 
         protected string GameDir => Path.Combine(Root, "game");

@@ -146,8 +146,12 @@ namespace VarManager.Components.Pages
                     if (selectedCollectionId.HasValue)
                     {
                         // Only reached when another collection remains; if the deleted one was the
-                        // last, the selection stays null and nothing is reloaded.
+                        // last, the selection stays null and only the lists are refreshed.
                         await LoadCollectionsAsync();
+                    }
+                    else
+                    {
+                        await RefreshListsAsync();
                     }
                 }
             }

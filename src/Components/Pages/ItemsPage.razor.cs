@@ -1421,6 +1421,7 @@ namespace VarManager.Components.Pages
                         await RefreshItemDependenciesAsync(item);
                 }
 
+                allCreators = await Db.GetAllCreatorsAsync();
                 scanStatus = $"Scan done: {added} added, {skipped} skipped";
             }
             finally
@@ -1429,7 +1430,6 @@ namespace VarManager.Components.Pages
                 isScanning = false;
             }
 
-            allCreators = await Db.GetAllCreatorsAsync();
             await RefreshListsAsync();
         }
 
