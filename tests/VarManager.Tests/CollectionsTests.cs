@@ -13,8 +13,9 @@ namespace VarManager.Tests
         private IEnumerable<IElement> Els(int list) => ListEl(list).QuerySelectorAll(".item-row").Where(r => r.ChildElementCount > 0);
         private static string Name(IElement row) => row.QuerySelector(".list-item-text")!.TextContent;
         private List<string> Names(int list, string cls = "item-row") => Els(list).Where(r => r.ClassList.Contains(cls)).Select(Name).ToList();
-        private void Rows(int list, params string[] names) => page.WaitForAssertion(() => Assert.Equal(names, Names(list)));
-        private IElement Row(int list, string name) => Els(list).First(r => Name(r) == name);
+        private void Rows(int list, params string[] names) => Marked(list, "item-row", names);
+        private void Marked(int list, string cls, params string[] names) => page.WaitForAssertion(() => Assert.Equal(names, Names(list, cls)));
+        private IElement Row(int list, string name) => WaitFor(page, () => Els(list).First(r => Name(r) == name));
         private IElement Button(string text) => page.FindAll("button").First(b => b.TextContent.Trim() == text);
         private IElement Append => page.FindAll("button").First(b => b.TextContent.Trim().StartsWith("Append:"));
         private IElement Arrow(string dir) => page.Find($"i.bi-arrow-{dir}-square").ParentElement!;
@@ -62,12 +63,12 @@ namespace VarManager.Tests
             await SelectCollection(set);
             Assert.Equal("Set", page.Find(".expander-header h4").TextContent);
             Rows(1, "Alpha", "Gamma");
-            Assert.Equal(new[] { "Alpha", "Gamma" }, Names(0, "item-row-disabled"));
+            Marked(0, "item-row-disabled", "Alpha", "Gamma");
 
             await SelectCollection(null);
             Assert.Empty(page.FindAll(".expander-header h4"));
             Rows(1);
-            Assert.Empty(Names(0, "item-row-disabled"));
+            Marked(0, "item-row-disabled");
         }
 
         [Fact]
@@ -212,13 +213,13 @@ namespace VarManager.Tests
             List<string> Titles() => page.FindAll(".preview-title").Select(t => t.TextContent).ToList();
 
             await Click(Row(0, "Alpha"));
-            Assert.Equal(new[] { "Alpha" }, Names(0, "item-row-selected"));
-            Assert.Equal(new[] { "Alpha" }, Titles());
+            Marked(0, "item-row-selected", "Alpha");
+            page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha" }, Titles()));
 
             await SelectCollection(set);
             await Click(Row(1, "Beta"));
-            Assert.Equal(new[] { "Beta" }, Titles());
-            Assert.Contains(page.FindAll(".preview-card button"), b => b.TextContent.Trim() == "Remove from collection");
+            page.WaitForAssertion(() => Assert.Equal(new[] { "Beta" }, Titles()));
+            page.WaitForAssertion(() => Assert.Contains(page.FindAll(".preview-card button"), b => b.TextContent.Trim() == "Remove from collection"));
         }
 
         [Theory]
@@ -234,11 +235,11 @@ namespace VarManager.Tests
 
             await Click(Row(list, "Bea"));
             await Click(Row(list, "Dee"), shift: true);
-            Assert.Equal(new[] { "Bea", "Cee", "Dee" }, Names(list, "item-row-selected"));
+            Marked(list, "item-row-selected", "Bea", "Cee", "Dee");
 
             await Click(Row(list, "Cee"));
             await Click(Row(list, "Ann"), shift: true);
-            Assert.Equal(new[] { "Ann", "Bea", "Cee" }, Names(list, "item-row-selected"));
+            Marked(list, "item-row-selected", "Ann", "Bea", "Cee");
         }
 
         [Fact]
@@ -257,7 +258,7 @@ namespace VarManager.Tests
             await Row(0, "Gamma").DoubleClickAsync(new());
             Assert.Equal(ids, await Db.GetCollectionItemIdsAsync(set));
             Rows(1, "Alpha", "Beta", "Gamma");
-            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Names(0, "item-row-disabled"));
+            Marked(0, "item-row-disabled", "Alpha", "Beta", "Gamma");
 
             await Click(Row(1, "Alpha"));
             await Click(Arrow("left"));
@@ -266,7 +267,7 @@ namespace VarManager.Tests
             await Row(1, "Gamma").DoubleClickAsync(new());
             Assert.Empty(await Db.GetCollectionItemIdsAsync(set));
             Rows(1);
-            Assert.Empty(Names(0, "item-row-disabled"));
+            Marked(0, "item-row-disabled");
         }
 
         [Fact]

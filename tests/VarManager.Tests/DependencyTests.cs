@@ -8,12 +8,19 @@ namespace VarManager.Tests
         private static IElement Button(IRenderedComponent<ItemsPage> page, string text)
             => page.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text));
 
-        private static void SelectCollection(IRenderedComponent<ItemsPage> page, int collectionId)
-            => page.Find("select.form-select").Change(collectionId.ToString());
+        private static Task Click(IRenderedComponent<ItemsPage> page, string text) => WaitFor(page, () =>
+        {
+            var button = Button(page, text);
+            Assert.False(button.HasAttribute("disabled"));
+            return button;
+        }).ClickAsync(new());
 
-        private static void ClickRow(IRenderedComponent<ItemsPage> page, int list, string displayName)
-            => page.WaitForElements(".itemlist-keyboard-wrapper")[list].QuerySelectorAll(".item-row")
-                .First(r => r.TextContent.Contains(displayName)).Click();
+        private static Task SelectCollection(IRenderedComponent<ItemsPage> page, int collectionId)
+            => page.Find("select.form-select").ChangeAsync(collectionId.ToString());
+
+        private static Task ClickRow(IRenderedComponent<ItemsPage> page, int list, string displayName)
+            => WaitFor(page, () => page.FindAll(".itemlist-keyboard-wrapper")[list].QuerySelectorAll(".item-row")
+                .First(r => r.TextContent.Contains(displayName))).ClickAsync(new());
 
         private async Task<int> CollectionAsync(string name, params int[] itemIds)
         {
@@ -51,18 +58,17 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(other, new[] { missing });
             var col = await CollectionAsync("Mine", chain[0], other);
             var page = await RenderItemsPageAsync();
-            SelectCollection(page, col);
+            await SelectCollection(page, col);
 
-            page.WaitForAssertion(() => Assert.False(Button(page, "Add dependencies, depth:").HasAttribute("disabled")));
-            Button(page, "Add dependencies, depth:").Click();
+            await Click(page, "Add dependencies, depth:");
 
             page.WaitForAssertion(() => Assert.Contains("Unresolved dependencies", page.Markup));
             Assert.Equal(new[] { chain[0], other, chain[1] }, Ids(col));
             Assert.Single(page.FindAll(".scan-overlay-body b"), b => b.TextContent == "Bob.Missing.2");
             page.WaitForAssertion(() => Assert.Equal(new[] { "Other", "P0", "P1" }, Rows(page, 1)));
-            Assert.Contains(page.FindAll(".item-row-disabled"), r => r.TextContent.Contains("P1"));
+            page.WaitForAssertion(() => Assert.Contains(page.FindAll(".item-row-disabled"), r => r.TextContent.Contains("P1")));
 
-            Button(page, "OK").Click();
+            await Click(page, "OK");
             Assert.DoesNotContain("Unresolved dependencies", page.Markup);
         }
 
@@ -75,12 +81,11 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(x, new[] { y });
             var col = await CollectionAsync("Mine", a[0], x);
             var page = await RenderItemsPageAsync();
-            SelectCollection(page, col);
+            await SelectCollection(page, col);
 
-            ClickRow(page, 1, "P0");
-            page.FindAll(".toolbar-activecollection select")[1].Change("2");
-            page.WaitForAssertion(() => Assert.False(Button(page, "Add dependencies for selected").HasAttribute("disabled")));
-            Button(page, "Add dependencies for selected").Click();
+            await ClickRow(page, 1, "P0");
+            await page.FindAll(".toolbar-activecollection select")[1].ChangeAsync("2");
+            await Click(page, "Add dependencies for selected");
 
             page.WaitForAssertion(() => Assert.Equal(new[] { a[0], x, a[1], a[2] }, Ids(col)));
             Assert.DoesNotContain("Unresolved dependencies", page.Markup);
@@ -94,9 +99,9 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(a, new[] { missing });
             var col = await CollectionAsync("Mine", a);
             var page = await RenderItemsPageAsync();
-            SelectCollection(page, col);
+            await SelectCollection(page, col);
 
-            page.WaitForAssertion(() => Button(page, "Add dependencies, depth:").Click());
+            await Click(page, "Add dependencies, depth:");
 
             page.WaitForAssertion(() => Assert.Contains("Ann &amp; Co.Big Pack.Latest", page.Markup));
             var hrefs = page.FindAll(".scan-overlay-body a").Select(l => (l.TextContent, l.GetAttribute("href")!));
@@ -115,8 +120,8 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(chain[0], new[] { chain[1], missing });
             var page = await RenderItemsPageAsync();
 
-            ClickRow(page, 0, "P0");
-            page.WaitForAssertion(() => Button(page, "Show dependency tree").Click());
+            await ClickRow(page, 0, "P0");
+            await Click(page, "Show dependency tree");
 
             page.WaitForAssertion(() => Assert.Contains("Dependencies for P0", page.Markup));
             var root = page.Find(".dep-tree-body > ul > li");
@@ -125,10 +130,10 @@ namespace VarManager.Tests
                 root.Children.Select(u => u.QuerySelector("li")!.ChildNodes[0].TextContent));
             Assert.Equal("P2 1", root.QuerySelector(":scope > ul > li > ul > li")!.TextContent);
 
-            Button(page, "Close").Click();
+            await Click(page, "Close");
             Assert.Empty(page.FindAll(".dep-tree-modal"));
-            Button(page, "Show dependency tree").Click();
-            page.WaitForAssertion(() => page.Find(".dep-tree-backdrop").Click());
+            await Click(page, "Show dependency tree");
+            await page.WaitForElement(".dep-tree-backdrop").ClickAsync(new());
             Assert.Empty(page.FindAll(".dep-tree-modal"));
         }
 
@@ -144,10 +149,9 @@ namespace VarManager.Tests
             File.WriteAllText(Path.Combine(AddonDir, "Real.Package.1.var"), "real");
 
             Assert.True(Button(page, "Deploy").HasAttribute("disabled"));
-            page.FindAll(".collection-select-list input")[0].Change(true);
-            SelectCollection(page, col);
-            page.WaitForAssertion(() => Assert.False(Button(page, "Deploy").HasAttribute("disabled")));
-            Button(page, "Deploy").Click();
+            await page.FindAll(".collection-select-list input")[0].ChangeAsync(true);
+            await SelectCollection(page, col);
+            await Click(page, "Deploy");
 
             page.WaitForAssertion(() => Assert.Contains("Deployed 2 packages", page.Find(".deploy-toast").TextContent));
             Assert.Equal(new[] { "Bob.A.1.var", "Eve.C.1.var" }, Links());
@@ -165,10 +169,10 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(chain[5], new[] { chain[6], missing });
             var col = await CollectionAsync("Mine", chain[0]);
             var page = await RenderItemsPageAsync();
-            SelectCollection(page, col);
+            await SelectCollection(page, col);
 
-            page.WaitForAssertion(() => page.Find(".toolbar-activecollection select").Change("5"));
-            Button(page, "Add dependencies, depth:").Click();
+            await page.WaitForElement(".toolbar-activecollection select").ChangeAsync("5");
+            await Click(page, "Add dependencies, depth:");
 
             page.WaitForAssertion(() => Assert.Equal(chain[..6], Ids(col)));
             Assert.DoesNotContain("Unresolved dependencies", page.Markup);
@@ -181,14 +185,14 @@ namespace VarManager.Tests
             await Db.SetItemDependenciesAsync(chain[1], new[] { chain[0] });
             var col = await CollectionAsync("Mine", chain[0]);
             var page = await RenderItemsPageAsync();
-            SelectCollection(page, col);
+            await SelectCollection(page, col);
 
-            page.WaitForAssertion(() => page.Find(".toolbar-activecollection select").Change("5"));
-            Button(page, "Add dependencies, depth:").Click();
+            await page.WaitForElement(".toolbar-activecollection select").ChangeAsync("5");
+            await Click(page, "Add dependencies, depth:");
             page.WaitForAssertion(() => Assert.Equal(chain, Ids(col)));
 
-            ClickRow(page, 1, "P1");
-            page.WaitForAssertion(() => Button(page, "Show dependency tree").Click());
+            await ClickRow(page, 1, "P1");
+            await Click(page, "Show dependency tree");
             page.WaitForAssertion(() => Assert.Equal(new[] { "P1 1", "P0 1", "P1 1" },
                 page.FindAll(".dep-tree-body li").Select(li => li.ChildNodes[0].TextContent)));
         }
@@ -205,14 +209,13 @@ namespace VarManager.Tests
             var page = await RenderItemsPageAsync();
             File.WriteAllText(Path.Combine(AddonDir, "Eve.Taken.1.var"), "real");
 
-            SelectCollection(page, first);
-            page.WaitForAssertion(() => Assert.False(Button(page, "Deploy").HasAttribute("disabled")));
-            Button(page, "Deploy").Click();
+            await SelectCollection(page, first);
+            await Click(page, "Deploy");
             page.WaitForAssertion(() => Assert.Equal(new[] { "Bob.A.1.var", "Bob.B.1.var" }, Links()));
 
-            SelectCollection(page, second);
+            await SelectCollection(page, second);
             page.WaitForAssertion(() => Assert.Equal(new[] { "B", "C", "Taken" }, Rows(page, 1)));
-            Button(page, "Deploy").Click();
+            await Click(page, "Deploy");
 
             page.WaitForAssertion(() => Assert.Contains("Deployed 2 packages", page.Markup));
             Assert.Equal(new[] { "Bob.B.1.var", "Eve.C.1.var" }, Links());

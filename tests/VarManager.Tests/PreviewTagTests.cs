@@ -52,11 +52,13 @@ namespace VarManager.Tests
         private async Task<string[]> TagsOfAsync(int itemId)
             => (await Db.GetItemByIdAsync(itemId))!.Tags.Select(t => t.Tag).ToArray();
 
-        private static void SelectTwo(Page page, string first, string second)
+        private static Task Click(Page page, Func<IElement> find, bool ctrl = false)
+            => WaitFor(page, find).ClickAsync(new() { CtrlKey = ctrl });
+
+        private static async Task SelectTwo(Page page, string first, string second)
         {
-            page.WaitForAssertion(() => Row(page, first));
-            Row(page, first).Click();
-            Row(page, second).Click(new MouseEventArgs { CtrlKey = true });
+            await Click(page, () => Row(page, first));
+            await Click(page, () => Row(page, second), ctrl: true);
             page.WaitForAssertion(() => Card(page, second));
         }
 
@@ -72,17 +74,17 @@ namespace VarManager.Tests
             await AddImageAsync(b, "Custom/Clothing/b.png", clothing: true);
             var page = await RenderItemsPageAsync();
 
-            SelectTwo(page, "Alpha", "Beta");
+            await SelectTwo(page, "Alpha", "Beta");
 
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha", "Beta" }, CardTitles(page)));
             Assert.Contains("Ann · Alpha · 1", Card(page, "Alpha").TextContent);
             Assert.Contains("A fine scene", Card(page, "Alpha").TextContent);
             Assert.Contains("no Description", Card(page, "Beta").TextContent);
-            Assert.All(page.FindAll(".preview-card"), c => Assert.Single(c.QuerySelectorAll(".preview-thumbs img")));
+            page.WaitForAssertion(() => Assert.All(page.FindAll(".preview-card"), c => Assert.Single(c.QuerySelectorAll(".preview-thumbs img"))));
 
-            Button(page, "Pop out").Click();
-            Assert.Equal(2, page.FindAll(".preview-overlay .preview-card").Count);
-            Button(page, "Close").Click();
+            await Click(page, () => Button(page, "Pop out"));
+            page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".preview-overlay .preview-card").Count));
+            await Click(page, () => Button(page, "Close"));
             Assert.Empty(page.FindAll(".preview-overlay"));
         }
 
@@ -96,24 +98,24 @@ namespace VarManager.Tests
             await AddImageAsync(b, "Custom/Clothing/b.png", clothing: true);
             await AddItemAsync("Cid", "Gamma");
             var page = await RenderItemsPageAsync();
-            SelectTwo(page, "Alpha", "Beta");
-            Row(page, "Gamma").Click(new MouseEventArgs { CtrlKey = true });
+            await SelectTwo(page, "Alpha", "Beta");
+            await Click(page, () => Row(page, "Gamma"), ctrl: true);
             page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".preview-card").Count));
 
             int Thumbs(string name) => Card(page, name).QuerySelectorAll(".preview-thumbs img").Length;
             IElement Box(string label) => page.FindAll(".preview-filters label")
                 .First(l => l.TextContent.Trim() == label).QuerySelector("input")!;
 
-            Assert.Equal((2, 1, 0), (Thumbs("Alpha"), Thumbs("Beta"), Thumbs("Gamma")));
+            page.WaitForAssertion(() => Assert.Equal((2, 1, 0), (Thumbs("Alpha"), Thumbs("Beta"), Thumbs("Gamma"))));
 
-            Box("Scene").Change(true);
+            await Box("Scene").ChangeAsync(true);
             page.WaitForAssertion(() => Assert.Equal((1, 0), (Thumbs("Alpha"), Thumbs("Beta"))));
             Assert.Contains("No images", Card(page, "Beta").TextContent);
 
-            Box("Have Image").Change(true);
+            await Box("Have Image").ChangeAsync(true);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha" }, CardTitles(page)));
 
-            Box("Clothing").Change(true);
+            await Box("Clothing").ChangeAsync(true);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha", "Beta" }, CardTitles(page)));
             page.WaitForAssertion(() => Assert.Equal(2, Thumbs("Alpha")));
         }
@@ -128,18 +130,17 @@ namespace VarManager.Tests
             WriteVar(varPath, new { creatorName = "Ann", packageName = "Alpha" }, ("Saves/scene/a.png", full));
             await AddImageAsync(a, "Saves/scene/a.png", scene: true);
             var page = await RenderItemsPageAsync();
-            page.WaitForAssertion(() => Row(page, "Alpha"));
-            Row(page, "Alpha").Click();
+            await Click(page, () => Row(page, "Alpha"));
 
-            page.WaitForElement(".preview-thumbs img").Click();
+            await Click(page, () => page.Find(".preview-thumbs img"));
             page.WaitForAssertion(() => Assert.Equal("data:image/png;base64," + Convert.ToBase64String(full),
                 page.Find(".image-overlay-content img").GetAttribute("src")));
 
-            page.Find(".image-overlay-content img").Click();
+            await Click(page, () => page.Find(".image-overlay-content img"));
             page.WaitForAssertion(() => Assert.Empty(page.FindAll(".image-overlay-backdrop")));
 
-            page.Find(".preview-thumbs img").Click();
-            page.WaitForElement(".image-overlay-backdrop").Click();
+            await Click(page, () => page.Find(".preview-thumbs img"));
+            await Click(page, () => page.Find(".image-overlay-backdrop"));
             page.WaitForAssertion(() => Assert.Empty(page.FindAll(".image-overlay-backdrop")));
         }
 
@@ -151,29 +152,29 @@ namespace VarManager.Tests
             await Db.GetOrCreateTagAsync("Blue");
             await Db.GetOrCreateTagAsync("Navy blue");
             var page = await RenderItemsPageAsync();
-            SelectTwo(page, "Alpha", "Beta");
+            await SelectTwo(page, "Alpha", "Beta");
 
-            Button(Card(page, "Alpha"), "Add tag").Click();
+            await Click(page, () => Button(Card(page, "Alpha"), "Add tag"));
             Assert.Single(page.FindAll(".tag-editor"));
 
-            TagInput(page, "Alpha").Input("BLU");
+            await TagInput(page, "Alpha").InputAsync("BLU");
             page.WaitForAssertion(() => Assert.Equal(new[] { "Blue", "Navy blue" },
                 page.FindAll(".tag-suggestions li").Select(l => l.TextContent.Trim())));
-            page.FindAll(".tag-suggestions li")[1].Click();
+            await Click(page, () => page.FindAll(".tag-suggestions li")[1]);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Navy blue" }, ChipTexts(Card(page, "Alpha"))));
             Assert.Empty(page.FindAll(".tag-editor"));
 
-            Button(Card(page, "Alpha"), "Add tag").Click();
-            TagInput(page, "Alpha").Input("green");
-            TagInput(page, "Alpha").KeyDown(Key("Enter"));
+            await Click(page, () => Button(Card(page, "Alpha"), "Add tag"));
+            await TagInput(page, "Alpha").InputAsync("green");
+            await TagInput(page, "Alpha").KeyDownAsync(Key("Enter"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "green", "Navy blue" }, ChipTexts(Row(page, "Alpha"))));
 
-            Card(page, "Alpha").QuerySelector(".chip-btn")!.Click();
+            await Click(page, () => Card(page, "Alpha").QuerySelector(".chip-btn")!);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Navy blue" }, ChipTexts(Row(page, "Alpha"))));
             Assert.Equal(new[] { "Navy blue" }, await TagsOfAsync(a));
 
-            Button(Card(page, "Alpha"), "Add tag").Click();
-            Button(Card(page, "Alpha"), "Cancel").Click();
+            await Click(page, () => Button(Card(page, "Alpha"), "Add tag"));
+            await Click(page, () => Button(Card(page, "Alpha"), "Cancel"));
             Assert.Empty(page.FindAll(".tag-editor"));
         }
 
@@ -185,23 +186,23 @@ namespace VarManager.Tests
             var blue = await Db.GetOrCreateTagAsync("Blue");
             await Db.AddTagToItemsAsync(blue.Id, new[] { a });
             var page = await RenderItemsPageAsync();
-            SelectTwo(page, "Alpha", "Beta");
+            await SelectTwo(page, "Alpha", "Beta");
 
-            Button(Card(page, "Alpha"), "Add tag").Click();
-            TagInput(page, "Alpha").Input("bLUE");
-            Button(Card(page, "Alpha"), "Add").Click();
+            await Click(page, () => Button(Card(page, "Alpha"), "Add tag"));
+            await TagInput(page, "Alpha").InputAsync("bLUE");
+            await Click(page, () => Button(Card(page, "Alpha"), "Add"));
             page.WaitForAssertion(() => Assert.Empty(page.FindAll(".tag-editor")));
             Assert.Equal(new[] { "Blue" }, await TagsOfAsync(a));
 
-            Button(Card(page, "Beta"), "Add tag").Click();
-            TagInput(page, "Beta").Input("  ");
+            await Click(page, () => Button(Card(page, "Beta"), "Add tag"));
+            await TagInput(page, "Beta").InputAsync("  ");
             Assert.True(Button(Card(page, "Beta"), "Add").HasAttribute("disabled"));
             Assert.Empty(page.FindAll(".tag-suggestions li"));
-            TagInput(page, "Beta").KeyDown(Key("Enter"));
+            await TagInput(page, "Beta").KeyDownAsync(Key("Enter"));
             Assert.Empty(await TagsOfAsync(b));
 
-            TagInput(page, "Beta").Input(" BLUE ");
-            TagInput(page, "Beta").KeyDown(Key("Enter"));
+            await TagInput(page, "Beta").InputAsync(" BLUE ");
+            await TagInput(page, "Beta").KeyDownAsync(Key("Enter"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "Blue" }, ChipTexts(Row(page, "Beta"))));
             Assert.Single(await Db.SearchTagsAsync("blue", 10));
         }
@@ -214,36 +215,36 @@ namespace VarManager.Tests
             await Db.GetOrCreateTagAsync("tag1");
             await Db.GetOrCreateTagAsync("tag2");
             var page = await RenderItemsPageAsync();
-            SelectTwo(page, "Alpha", "Beta");
+            await SelectTwo(page, "Alpha", "Beta");
             var list = () => page.FindAll(".itemlist-keyboard-wrapper")[0];
             var input = () => page.Find(".scan-overlay input");
 
-            list().KeyDown(Key("t"));
+            await list().KeyDownAsync(Key("t"));
             page.WaitForAssertion(() => Assert.Contains("Add tag to 2 item(s)", page.Markup));
-            JSInterop.VerifyInvoke("Blazor._internal.domWrapper.focus");
+            page.WaitForAssertion(() => JSInterop.VerifyInvoke("Blazor._internal.domWrapper.focus"));
 
-            input().Input("TAG");
+            await input().InputAsync("TAG");
             page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".tag-suggestions li").Count));
-            input().KeyDown(Key("ArrowDown"));
-            input().KeyDown(Key("ArrowDown"));
-            input().KeyDown(Key("ArrowUp"));
+            await input().KeyDownAsync(Key("ArrowDown"));
+            await input().KeyDownAsync(Key("ArrowDown"));
+            await input().KeyDownAsync(Key("ArrowUp"));
             Assert.Equal("tag1", page.Find(".tag-suggestion-active").TextContent.Trim());
-            input().KeyDown(Key("Enter"));
+            await input().KeyDownAsync(Key("Enter"));
 
             page.WaitForAssertion(() => Assert.DoesNotContain("Add tag to", page.Markup));
             Assert.Equal(new[] { "tag1" }, await TagsOfAsync(a));
             page.WaitForAssertion(() => Assert.Equal(new[] { "tag1" }, ChipTexts(Row(page, "Beta"))));
 
-            list().KeyDown(Key("t"));
-            input().Input("fresh");
-            input().KeyDown(Key("Escape"));
+            await list().KeyDownAsync(Key("t"));
+            await input().InputAsync("fresh");
+            await input().KeyDownAsync(Key("Escape"));
             page.WaitForAssertion(() => Assert.DoesNotContain("Add tag to", page.Markup));
-            JSInterop.VerifyInvoke("vmFocusElement");
+            page.WaitForAssertion(() => JSInterop.VerifyInvoke("vmFocusElement"));
             Assert.Empty(await Db.SearchTagsAsync("fresh", 10));
 
-            list().KeyDown(Key("t"));
-            input().Input("fresh");
-            input().KeyDown(Key("Enter"));
+            await list().KeyDownAsync(Key("t"));
+            await input().InputAsync("fresh");
+            await input().KeyDownAsync(Key("Enter"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "fresh", "tag1" }, ChipTexts(Row(page, "Alpha"))));
             Assert.Equal(new[] { "fresh", "tag1" }, await TagsOfAsync(b));
         }
@@ -254,17 +255,17 @@ namespace VarManager.Tests
             var a = await AddItemAsync("Ann", "Alpha");
             var b = await AddItemAsync("Bob", "Beta");
             var page = await RenderItemsPageAsync();
-            SelectTwo(page, "Alpha", "Beta");
+            await SelectTwo(page, "Alpha", "Beta");
 
-            page.FindAll(".itemlist-keyboard-wrapper")[0].KeyDown(Key("f"));
+            await page.FindAll(".itemlist-keyboard-wrapper")[0].KeyDownAsync(Key("f"));
             page.WaitForAssertion(() => Button(Card(page, "Alpha"), "Unfavorite"));
             Assert.True(await IsFavoriteAsync(a) && await IsFavoriteAsync(b));
 
-            Button(Card(page, "Beta"), "Unfavorite").Click();
+            await Click(page, () => Button(Card(page, "Beta"), "Unfavorite"));
             page.WaitForAssertion(() => Button(Card(page, "Beta"), "Favorite"));
             Assert.False(await IsFavoriteAsync(b));
 
-            page.Find(".all-items-toolbar input[type=checkbox]").Change(true);
+            await page.Find(".all-items-toolbar input[type=checkbox]").ChangeAsync(true);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha" }, Names(page)));
         }
 
@@ -276,26 +277,25 @@ namespace VarManager.Tests
             var first = await Db.CreateCollectionAsync("First");
             var second = await Db.CreateCollectionAsync("Second");
             var page = await RenderItemsPageAsync();
-            page.Find("select.form-select").Change(first.ToString());
-            page.WaitForAssertion(() => Row(page, "Alpha"));
-            Row(page, "Alpha").Click();
+            await page.Find("select.form-select").ChangeAsync(first.ToString());
+            await Click(page, () => Row(page, "Alpha"));
             page.WaitForAssertion(() => Card(page, "Alpha"));
 
-            Button(Card(page, "Alpha"), "Add to collection").Click();
+            await Click(page, () => Button(Card(page, "Alpha"), "Add to collection"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "Alpha" }, Names(page, 1)));
             Assert.Equal(new[] { a }, await Db.GetCollectionItemIdsAsync(first));
 
-            Card(page, "Alpha").QuerySelector(".split-button-arrow")!.Click();
+            await Click(page, () => Card(page, "Alpha").QuerySelector(".split-button-arrow")!);
             Assert.Equal(new[] { "First", "Second" },
                 page.FindAll(".split-button-dropdown-item").Select(x => x.TextContent.Trim()));
-            Button(page.Find(".split-button-dropdown"), "Second").Click();
+            await Click(page, () => Button(page.Find(".split-button-dropdown"), "Second"));
             page.WaitForAssertion(() => Assert.Contains("Added Alpha to Second", page.Find(".deploy-toast").TextContent));
             Assert.Empty(page.FindAll(".split-button-dropdown"));
             Assert.Equal(new[] { a }, await Db.GetCollectionItemIdsAsync(second));
 
-            Row(page, "Alpha", 1).Click();
+            await Click(page, () => Row(page, "Alpha", 1));
             page.WaitForAssertion(() => Button(Card(page, "Alpha"), "Remove from collection"));
-            Button(Card(page, "Alpha"), "Remove from collection").Click();
+            await Click(page, () => Button(Card(page, "Alpha"), "Remove from collection"));
             page.WaitForAssertion(() => Assert.Empty(Names(page, 1)));
             Assert.Empty(await Db.GetCollectionItemIdsAsync(first));
         }

@@ -33,16 +33,17 @@ namespace VarManager.Tests
         private static IElement Button(IRenderedComponent<ItemsPage> page, string text)
             => page.FindAll("button").First(b => b.TextContent.Trim() == text);
 
-        private static void RunDialog(IRenderedComponent<ItemsPage> page, string action, string done,
-            Action<IRenderedComponent<ItemsPage>>? settings = null)
+        private static async Task RunDialog(IRenderedComponent<ItemsPage> page, string action, string done,
+            Func<IRenderedComponent<ItemsPage>, Task>? settings = null)
         {
-            Button(page, action).Click();
-            settings?.Invoke(page);
-            Button(page, "OK").Click();
+            await Button(page, action).ClickAsync(new());
+            if (settings != null)
+                await settings(page);
+            await Button(page, "OK").ClickAsync(new());
             page.WaitForAssertion(() => Assert.Contains(done, page.Find("em").TextContent), TimeSpan.FromSeconds(10));
         }
 
-        private static void Scan(IRenderedComponent<ItemsPage> page, string done, Action<IRenderedComponent<ItemsPage>>? settings = null)
+        private static Task Scan(IRenderedComponent<ItemsPage> page, string done, Func<IRenderedComponent<ItemsPage>, Task>? settings = null)
             => RunDialog(page, "Scan files", done, settings);
 
         private async Task<ItemDto> ItemAsync(string creator, string package, string version = "1")
@@ -59,17 +60,17 @@ namespace VarManager.Tests
             var page = await RenderItemsPageAsync();
             var file = Var("Ann.Look.1.var", Meta("Ann", "Look"));
 
-            Button(page, "Scan files").Click();
+            await Button(page, "Scan files").ClickAsync(new());
             Assert.Equal("Scan .var files", page.Find(".scan-overlay-header h5").TextContent.Trim());
             Assert.False(page.Find("#scanTexturesCheck").HasAttribute("checked"));
             Assert.True(page.Find("#excludeSingleCharSuffixCheck").HasAttribute("checked"));
             Assert.False(page.Find("#FullDependencyRefresh").HasAttribute("checked"));
-            Button(page, "Cancel").Click();
+            await Button(page, "Cancel").ClickAsync(new());
 
             Assert.Empty(page.FindAll(".scan-overlay"));
             Assert.True(File.Exists(file));
             Assert.Empty(await Db.GetAllItemsAsync());
-            Button(page, "Rebuild images").Click();
+            await Button(page, "Rebuild images").ClickAsync(new());
             Assert.Equal("Rebuild images", page.Find(".scan-overlay-header h5").TextContent.Trim());
         }
 
@@ -93,7 +94,7 @@ namespace VarManager.Tests
             Var("Ann.Scene.1.var", Meta("Ann", "Scene", "Cat.Lib.2", "Bob.Base.1"), "Saves/scene/a.jpg", "Custom/Clothing/c.png");
             Var("No.Meta.1.var", null);
 
-            Scan(page, "Scan done: 2 added, 1 skipped");
+            await Scan(page, "Scan done: 2 added, 1 skipped");
 
             var ann = await ItemAsync("Ann", "Scene");
             var bob = await ItemAsync("Bob", "Base");
@@ -106,9 +107,10 @@ namespace VarManager.Tests
             var images = await Db.GetImagesForItemAsync(ann.Id);
             Assert.Equal(2, images.Count);
             Assert.All(images, i => Assert.True(File.Exists(i.Path)));
-            Assert.Equal(new[] { "Lib", "Cat", "Scene", "Ann" }, page.FindAll(".item-row .list-item-text").Select(d => d.TextContent));
+            page.WaitForAssertion(() => Assert.Equal(new[] { "Lib", "Cat", "Scene", "Ann" },
+                page.FindAll(".item-row .list-item-text").Select(d => d.TextContent)));
             page.WaitForAssertion(() => Assert.Equal(2, page.FindComponent<ItemsFilterToolbar>().Instance.CreatorOptions.Count()));
-            page.Find(".creator-filter-arrow").Click();
+            await page.Find(".creator-filter-arrow").ClickAsync(new());
             Assert.Equal(new[] { "Ann", "Cat" }, page.FindAll(".creator-filter-dropdown-item").Select(b => b.TextContent.Trim()));
         }
 
@@ -118,16 +120,16 @@ namespace VarManager.Tests
             var page = await RenderItemsPageAsync();
             WriteVar(Path.Combine(AddonDir, "Ann.Look.1.var"), Meta("Ann", "Look", "Bob.Base.1"),
                 ("Custom/Clothing/c.png", Image("c.png", 400, 200)), ("Custom/Clothing/c_D.png", Image("c_D.png")));
-            Scan(page, "Scan done: 1 added");
+            await Scan(page, "Scan done: 1 added");
             var ann = await ItemAsync("Ann", "Look");
             var before = Assert.Single(await Db.GetImagesForItemAsync(ann.Id));
             using (var thumb = System.Drawing.Image.FromFile(before.Path))
                 Assert.Equal(256, thumb.Width);
 
-            RunDialog(page, "Rebuild images", "Images rebuilt for 1 packages", p =>
+            await RunDialog(page, "Rebuild images", "Images rebuilt for 1 packages", async p =>
             {
-                p.Find(".scan-overlay select").Change("Small");
-                p.Find("#excludeSingleCharSuffixCheck").Change(false);
+                await p.Find(".scan-overlay select").ChangeAsync("Small");
+                await p.Find("#excludeSingleCharSuffixCheck").ChangeAsync(false);
             });
 
             var after = await Db.GetImagesForItemAsync(ann.Id);
@@ -142,14 +144,14 @@ namespace VarManager.Tests
             var page = await RenderItemsPageAsync();
             Var("Ann.Look.1.var", Meta("Ann", "Look"), "Custom/Clothing/c_D.png");
             Var("Bob.Look.1.var", Meta("Bob", "Look"), "Custom/Clothing/c_D.png");
-            Scan(page, "Scan done: 2 added");
+            await Scan(page, "Scan done: 2 added");
             var ann = await ItemAsync("Ann", "Look");
             var collectionId = await Db.CreateCollectionAsync("Mine");
             await Db.AddItemsToCollectionAsync(collectionId, new[] { ann.Id });
-            page.Find("select.form-select").Change(collectionId.ToString());
+            await page.Find("select.form-select").ChangeAsync(collectionId.ToString());
 
-            RunDialog(page, "Rebuild active collection images", "Images rebuilt for 1 packages",
-                p => p.Find("#excludeSingleCharSuffixCheck").Change(false));
+            await RunDialog(page, "Rebuild active collection images", "Images rebuilt for 1 packages",
+                p => p.Find("#excludeSingleCharSuffixCheck").ChangeAsync(false));
 
             Assert.Single(await Db.GetImagesForItemAsync(ann.Id));
             Assert.Empty(await Db.GetImagesForItemAsync((await ItemAsync("Bob", "Look")).Id));
@@ -160,12 +162,12 @@ namespace VarManager.Tests
         {
             var page = await RenderItemsPageAsync();
             Var("Ann.Look.1.var", Meta("Ann", "Look", "Bob.Base.1"));
-            Scan(page, "Scan done: 1 added, 0 skipped");
+            await Scan(page, "Scan done: 1 added, 0 skipped");
             var placeholder = await ItemAsync("Bob", "Base");
 
             Var("Bob.Base.1.var", Meta("Bob", "Base"));
-            Scan(page, "Scan done: 1 added, 0 skipped");
-            Scan(page, "Scan done: 0 added, 0 skipped");
+            await Scan(page, "Scan done: 1 added, 0 skipped");
+            await Scan(page, "Scan done: 0 added, 0 skipped");
 
             var bob = await ItemAsync("Bob", "Base");
             Assert.Equal(placeholder.Id, bob.Id);
@@ -186,7 +188,7 @@ namespace VarManager.Tests
             var link = Path.Combine(AddonDir, "Ann.Look.1.var");
             File.CreateSymbolicLink(link, target);
 
-            Scan(page, "Scan done: 0 added, 3 skipped");
+            await Scan(page, "Scan done: 0 added, 3 skipped");
 
             Assert.Empty(await Db.GetAllItemsAsync());
             Assert.True(File.Exists(target));
@@ -202,7 +204,7 @@ namespace VarManager.Tests
             Var("Bob.Base.1.var", Meta("Bob", "Base"));
             Var("Cid.C.1.var", Meta("Cid", "C", "ZED.GONE.1"));
 
-            Scan(page, "Scan done: 3 added");
+            await Scan(page, "Scan done: 3 added");
 
             var items = await Db.GetAllItemsAsync();
             Assert.Equal(4, items.Count);
@@ -217,14 +219,14 @@ namespace VarManager.Tests
         {
             var page = await RenderItemsPageAsync();
             Var("Old.Pack.1.var", Meta("Old", "Pack", "Ann.Look.1"));
-            Scan(page, "Scan done: 1 added", p => p.Find("#RefreshItemDependencies").Change(false));
+            await Scan(page, "Scan done: 1 added", p => p.Find("#RefreshItemDependencies").ChangeAsync(false));
             Var("Ann.Look.1.var", Meta("Ann", "Look", "Bob.Base.1"));
 
-            Scan(page, "Scan done: 1 added", p =>
+            await Scan(page, "Scan done: 1 added", async p =>
             {
-                p.Find("#RefreshItemDependencies").Change(refresh);
+                await p.Find("#RefreshItemDependencies").ChangeAsync(refresh);
                 if (refresh)
-                    p.Find("#FullDependencyRefresh").Change(full);
+                    await p.Find("#FullDependencyRefresh").ChangeAsync(full);
             });
 
             Assert.Equal(refresh ? 1 : 0, (await ItemAsync("Ann", "Look")).Dependencies.Count);
@@ -244,7 +246,7 @@ namespace VarManager.Tests
             await AddItemAsync("Dan", "Set", "1", isExisting: false);
             Var("Ann.Look.1.var", Meta("Ann", "Look", "Bob.Base.latest", "Cat.Kit.latest", "Dan.Set.latest"));
 
-            Scan(page, "Scan done: 1 added");
+            await Scan(page, "Scan done: 1 added");
 
             var dan3 = await ItemAsync("Dan", "Set", "3");
             Assert.Equal(new[] { bob10, catLast, dan3.Id }, (await ItemAsync("Ann", "Look")).Dependencies);
@@ -257,7 +259,7 @@ namespace VarManager.Tests
             Var("Ann.Big.Look.7.var", new { packageName = "Look" });
             Var("Two.Parts.var", new { packageName = "Parts" });
 
-            Scan(page, "Scan done: 2 added");
+            await Scan(page, "Scan done: 2 added");
 
             Assert.Equal("Ann", (await ItemAsync("Ann", "Look", "7")).CreatorName);
             var two = await ItemAsync("", "Parts", "");
@@ -274,7 +276,7 @@ namespace VarManager.Tests
                 "Custom/Textures/x.png", "Custom/Atom/Person/Textures/x2.png", "Custom/Clothing/c_D.png",
                 "Custom/Clothing/skin_NORMAL.png", "Custom/Clothing/Morphs/m.png", "Custom/Clothing/note.txt");
 
-            Scan(page, "Scan done: 1 added");
+            await Scan(page, "Scan done: 1 added");
 
             var expected = new Dictionary<string, string>
             {
@@ -293,15 +295,15 @@ namespace VarManager.Tests
             Var("Ann.Look.1.var", Meta("Ann", "Look"), "Custom/Atom/Person/Textures/t.png", "Custom/Clothing/c_D.png",
                 "Custom/Clothing/Morphs/m.png", "Custom/Clothing/x_SKIP.png", "Custom/Secret/s.png");
 
-            Scan(page, "Scan done: 1 added", p =>
+            await Scan(page, "Scan done: 1 added", async p =>
             {
-                p.Find("#scanTexturesCheck").Change(true);
-                p.Find("#excludeSingleCharSuffixCheck").Change(false);
-                p.Find("input[placeholder='e.g. _Diffuse']").Change("_skip");
-                p.FindAll("button").First(b => b.TextContent.Trim() == "Add").Click();
-                p.Find("input[placeholder='e.g. morphs']").Change("SECRET");
-                p.FindAll("button").Last(b => b.TextContent.Trim() == "Add").Click();
-                p.FindAll(".badge").First(b => b.TextContent.Contains("morphs")).QuerySelector("button")!.Click();
+                await p.Find("#scanTexturesCheck").ChangeAsync(true);
+                await p.Find("#excludeSingleCharSuffixCheck").ChangeAsync(false);
+                await p.Find("input[placeholder='e.g. _Diffuse']").ChangeAsync("_skip");
+                await p.FindAll("button").First(b => b.TextContent.Trim() == "Add").ClickAsync(new());
+                await p.Find("input[placeholder='e.g. morphs']").ChangeAsync("SECRET");
+                await p.FindAll("button").Last(b => b.TextContent.Trim() == "Add").ClickAsync(new());
+                await p.FindAll(".badge").First(b => b.TextContent.Contains("morphs")).QuerySelector("button")!.ClickAsync(new());
             });
 
             Assert.Equal(new[] { "Custom/Atom/Person/Textures/t.png", "Custom/Clothing/Morphs/m.png", "Custom/Clothing/c_D.png" },

@@ -6,12 +6,11 @@ namespace VarManager.Tests
 {
     public class StartPageTests : TestBase
     {
-        private static void Fill(IRenderedComponent<StartPage> page, string name, string vamPath, string storagePath)
+        private static async Task Fill(IRenderedComponent<StartPage> page, string name, string vamPath, string storagePath)
         {
-            var inputs = page.FindAll("input.form-control");
-            inputs[0].Change(name);
-            page.FindAll("input.form-control")[1].Change(vamPath);
-            page.FindAll("input.form-control")[2].Change(storagePath);
+            await page.WaitForElements("input.form-control")[0].ChangeAsync(name);
+            await page.FindAll("input.form-control")[1].ChangeAsync(vamPath);
+            await page.FindAll("input.form-control")[2].ChangeAsync(storagePath);
         }
 
         [Fact]
@@ -30,9 +29,9 @@ namespace VarManager.Tests
         public async Task CreateStoresProfileAndOpensItemsPage()
         {
             var page = Render<StartPage>();
-            page.Find("button.btn-secondary").Click();
-            Fill(page, "Mine", "/game", "/store");
-            page.Find("button.btn-primary").Click();
+            await page.Find("button.btn-secondary").ClickAsync(new());
+            await Fill(page, "Mine", "/game", "/store");
+            await page.Find("button.btn-primary").ClickAsync(new());
 
             var stored = Assert.Single(await Db.GetAllVamInstancesAsync());
             Assert.Equal(("Mine", "/game", "/store"), (stored.InstanceName, stored.VamPath, stored.StoragePath));
@@ -40,14 +39,14 @@ namespace VarManager.Tests
         }
 
         [Fact]
-        public void UseSelectedStaysDisabledWhileAFieldIsBlank()
+        public async Task UseSelectedStaysDisabledWhileAFieldIsBlank()
         {
             var page = Render<StartPage>();
-            page.Find("button.btn-secondary").Click();
-            Fill(page, "Mine", "   ", "/store");
+            await page.Find("button.btn-secondary").ClickAsync(new());
+            await Fill(page, "Mine", "   ", "/store");
 
             Assert.True(page.Find("button.btn-primary").HasAttribute("disabled"));
-            page.FindAll("input.form-control")[1].Change("/game");
+            await page.FindAll("input.form-control")[1].ChangeAsync("/game");
             Assert.False(page.Find("button.btn-primary").HasAttribute("disabled"));
         }
 
@@ -56,17 +55,17 @@ namespace VarManager.Tests
         {
             var id = await CreateProfileAsync();
             var page = Render<StartPage>();
-            page.Find("select").Change(id.ToString());
+            await page.WaitForElement("select").ChangeAsync(id.ToString());
 
             Assert.Equal("Test", page.FindAll("input.form-control")[0].GetAttribute("value"));
-            page.FindAll("input.form-control")[0].Change("Renamed");
-            page.Find("button.btn-primary").Click();
+            await page.FindAll("input.form-control")[0].ChangeAsync("Renamed");
+            await page.Find("button.btn-primary").ClickAsync(new());
 
             var stored = Assert.Single(await Db.GetAllVamInstancesAsync());
             Assert.Equal("Renamed", stored.InstanceName);
             Assert.EndsWith($"/items?instanceId={id}", Services.GetRequiredService<NavigationManager>().Uri);
 
-            page.Find("select").Change("");
+            await page.Find("select").ChangeAsync("");
             Assert.Empty(page.FindAll("input.form-control"));
         }
 

@@ -34,6 +34,13 @@ namespace VarManager.Tests
             DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         }
 
+        protected static T WaitFor<T>(IRenderedComponent<IComponent> page, Func<T> find)
+        {
+            T found = default!;
+            page.WaitForAssertion(() => found = find());
+            return found;
+        }
+
         protected string GameDir => Path.Combine(Root, "game");
         protected string AddonDir => Path.Combine(GameDir, "AddonPackages");
         protected string StorageDir => Path.Combine(Root, "storage");
