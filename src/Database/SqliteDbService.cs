@@ -71,32 +71,39 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
             return Convert.ToInt32(await cmd.ExecuteScalarAsync());
         }
 
-        private async Task<List<int>> QueryIdsAsync(string sql, params (string name, object? value)[] parameters)
+        /// <summary>
+        /// Reads every row of the query through <paramref name="read"/>.
+        /// </summary>
+        private async Task<List<T>> QueryAsync<T>(string sql, Func<SqliteDataReader, T> read, params (string name, object? value)[] parameters)
         {
             using var connection = Open();
             using var cmd = Command(connection, sql, parameters);
             using var reader = await cmd.ExecuteReaderAsync();
-            var ids = new List<int>();
+            var list = new List<T>();
             while (await reader.ReadAsync())
-                ids.Add(reader.GetInt32(0));
-            return ids;
-        }
-
-        #region profiles
-
-        public async Task<List<VamInstanceDto>> GetAllVamInstancesAsync()
-        {
-            using var connection = Open();
-            using var cmd = Command(connection, "SELECT Id, InstanceName, VamPath, StoragePath FROM VamInstances ORDER BY Id");
-            using var reader = await cmd.ExecuteReaderAsync();
-            var list = new List<VamInstanceDto>();
-            while (await reader.ReadAsync())
-                list.Add(new VamInstanceDto { Id = reader.GetInt32(0), InstanceName = reader.GetString(1), VamPath = reader.GetString(2), StoragePath = reader.GetString(3) });
+                list.Add(read(reader));
             return list;
         }
 
+        private Task<List<int>> QueryIdsAsync(string sql, params (string name, object? value)[] parameters)
+            => QueryAsync(sql, reader => reader.GetInt32(0), parameters);
+
+        private Task<List<tagDto>> QueryTagsAsync(string sql, params (string name, object? value)[] parameters)
+            => QueryAsync(sql, reader => new tagDto { Id = reader.GetInt32(0), Tag = reader.GetString(1) }, parameters);
+
+        #region profiles
+
+        private Task<List<VamInstanceDto>> QueryVamInstancesAsync(string sql, params (string name, object? value)[] parameters)
+            => QueryAsync(sql, reader => new VamInstanceDto
+            {
+                Id = reader.GetInt32(0), InstanceName = reader.GetString(1), VamPath = reader.GetString(2), StoragePath = reader.GetString(3)
+            }, parameters);
+
+        public Task<List<VamInstanceDto>> GetAllVamInstancesAsync()
+            => QueryVamInstancesAsync("SELECT Id, InstanceName, VamPath, StoragePath FROM VamInstances ORDER BY Id");
+
         public async Task<VamInstanceDto?> GetVamInstanceByIdAsync(int id)
-            => (await GetAllVamInstancesAsync()).FirstOrDefault(i => i.Id == id);
+            => (await QueryVamInstancesAsync("SELECT Id, InstanceName, VamPath, StoragePath FROM VamInstances WHERE Id = @id", ("@id", id))).FirstOrDefault();
 
         public Task<int> CreateVamInstanceAsync(VamInstanceDto dto)
             => InsertAsync("INSERT INTO VamInstances (InstanceName, VamPath, StoragePath) VALUES (@name, @vam, @storage)",
@@ -133,46 +140,33 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
         /// </summary>
         private async Task<List<ItemDto>> QueryItemsAsync(string sql, params (string name, object? value)[] parameters)
         {
-            using var connection = Open();
-            var items = new List<ItemDto>();
-            using (var cmd = Command(connection, sql, parameters))
-            using (var reader = await cmd.ExecuteReaderAsync())
+            var items = await QueryAsync(sql, reader =>
             {
-                while (await reader.ReadAsync())
+                string Text(int i) => reader.IsDBNull(i) ? string.Empty : reader.GetString(i);
+                string? NullableText(int i) => reader.IsDBNull(i) ? null : reader.GetString(i);
+                return new ItemDto
                 {
-                    string Text(int i) => reader.IsDBNull(i) ? string.Empty : reader.GetString(i);
-                    string? NullableText(int i) => reader.IsDBNull(i) ? null : reader.GetString(i);
-                    items.Add(new ItemDto
-                    {
-                        Id = reader.GetInt32(0),
-                        DisplayName = Text(1),
-                        CreatorName = Text(2),
-                        PackageName = Text(3),
-                        Version = Text(4),
-                        VarPath = NullableText(5),
-                        Description = NullableText(6),
-                        Instructions = NullableText(7),
-                        PromotionalLink = NullableText(8),
-                        IsExisting = reader.GetBoolean(9),
-                        IsActivated = reader.GetBoolean(10),
-                        IsFavorite = reader.GetBoolean(11),
-                        IsHiden = reader.GetBoolean(12)
-                    });
-                }
-            }
+                    Id = reader.GetInt32(0),
+                    DisplayName = Text(1),
+                    CreatorName = Text(2),
+                    PackageName = Text(3),
+                    Version = Text(4),
+                    VarPath = NullableText(5),
+                    Description = NullableText(6),
+                    Instructions = NullableText(7),
+                    PromotionalLink = NullableText(8),
+                    IsExisting = reader.GetBoolean(9),
+                    IsActivated = reader.GetBoolean(10),
+                    IsFavorite = reader.GetBoolean(11),
+                    IsHiden = reader.GetBoolean(12)
+                };
+            }, parameters);
 
             foreach (var item in items)
             {
-                using (var cmd = Command(connection, "SELECT DependencyId FROM ItemDependencies WHERE ItemId = @id ORDER BY rowid", ("@id", item.Id)))
-                using (var reader = await cmd.ExecuteReaderAsync())
-                    while (await reader.ReadAsync())
-                        item.Dependencies.Add(reader.GetInt32(0));
-
-                using (var cmd = Command(connection,
-                    "SELECT t.Id, t.Tag FROM ItemTags it JOIN Tags t ON t.Id = it.TagId WHERE it.ItemId = @id ORDER BY t.Tag COLLATE NOCASE", ("@id", item.Id)))
-                using (var reader = await cmd.ExecuteReaderAsync())
-                    while (await reader.ReadAsync())
-                        item.Tags.Add(new tagDto { Id = reader.GetInt32(0), Tag = reader.GetString(1) });
+                item.Dependencies = await QueryIdsAsync("SELECT DependencyId FROM ItemDependencies WHERE ItemId = @id ORDER BY rowid", ("@id", item.Id));
+                item.Tags = await QueryTagsAsync(
+                    "SELECT t.Id, t.Tag FROM ItemTags it JOIN Tags t ON t.Id = it.TagId WHERE it.ItemId = @id ORDER BY t.Tag COLLATE NOCASE", ("@id", item.Id));
             }
 
             return items;
@@ -191,17 +185,9 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
         /// <summary>
         /// The distinct creators of the listed (existing) packages.
         /// </summary>
-        public async Task<List<string>> GetAllCreatorsAsync()
-        {
-            using var connection = Open();
-            using var cmd = Command(connection,
-                "SELECT DISTINCT CreatorName FROM Items WHERE IsExisting = 1 AND CreatorName IS NOT NULL AND CreatorName <> '' ORDER BY CreatorName COLLATE NOCASE");
-            using var reader = await cmd.ExecuteReaderAsync();
-            var list = new List<string>();
-            while (await reader.ReadAsync())
-                list.Add(reader.GetString(0));
-            return list;
-        }
+        public Task<List<string>> GetAllCreatorsAsync()
+            => QueryAsync("SELECT DISTINCT CreatorName FROM Items WHERE IsExisting = 1 AND CreatorName IS NOT NULL AND CreatorName <> '' ORDER BY CreatorName COLLATE NOCASE",
+                reader => reader.GetString(0));
 
         public async Task SetItemDependenciesAsync(int itemId, IEnumerable<int> dependencyIds)
         {
@@ -230,7 +216,7 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
         /// <summary>
         /// The one WHERE clause behind the count, the page and the range of both lists.
         /// </summary>
-        private static string BuildItemFilter(SqliteCommand cmd, int? collectionId, bool favoritesOnly, string? creatorFilter,
+        private static string BuildItemFilter(List<(string name, object? value)> parameters, int? collectionId, bool favoritesOnly, string? creatorFilter,
             string? displayNameFilter, bool hasImage, bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene,
             bool isAtom, bool isImage, List<int>? tagIds, bool tagUseAnd)
         {
@@ -238,19 +224,19 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
             if (collectionId.HasValue)
             {
                 where.Append(" AND i.Id IN (SELECT ItemId FROM CollectionItems WHERE CollectionId = @collectionId)");
-                cmd.Parameters.AddWithValue("@collectionId", collectionId.Value);
+                parameters.Add(("@collectionId", collectionId.Value));
             }
             if (favoritesOnly)
                 where.Append(" AND i.IsFavorite = 1");
             if (!string.IsNullOrWhiteSpace(creatorFilter))
             {
                 where.Append(" AND instr(lower(i.CreatorName), lower(@creatorFilter)) > 0");
-                cmd.Parameters.AddWithValue("@creatorFilter", creatorFilter);
+                parameters.Add(("@creatorFilter", creatorFilter));
             }
             if (!string.IsNullOrWhiteSpace(displayNameFilter))
             {
                 where.Append(" AND instr(lower(i.DisplayName), lower(@displayNameFilter)) > 0");
-                cmd.Parameters.AddWithValue("@displayNameFilter", displayNameFilter);
+                parameters.Add(("@displayNameFilter", displayNameFilter));
             }
             if (hasImage)
                 where.Append(" AND EXISTS (SELECT 1 FROM Images m WHERE m.ParentId = i.Id)");
@@ -268,13 +254,13 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
                 for (int t = 0; t < tags.Count; t++)
                 {
                     names.Add($"@tag{t}");
-                    cmd.Parameters.AddWithValue($"@tag{t}", tags[t]);
+                    parameters.Add(($"@tag{t}", tags[t]));
                 }
                 var inList = string.Join(", ", names);
                 if (tagUseAnd)
                 {
                     where.Append($" AND (SELECT COUNT(*) FROM ItemTags it WHERE it.ItemId = i.Id AND it.TagId IN ({inList})) = @tagCount");
-                    cmd.Parameters.AddWithValue("@tagCount", tags.Count);
+                    parameters.Add(("@tagCount", tags.Count));
                 }
                 else
                 {
@@ -295,42 +281,36 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
             bool hasImage, bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene, bool isAtom, bool isImage,
             List<int>? tagIds, bool tagUseAnd)
         {
-            using var connection = Open();
-            using var cmd = connection.CreateCommand();
-            var where = BuildItemFilter(cmd, collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair,
+            var parameters = new List<(string name, object? value)>();
+            var where = BuildItemFilter(parameters, collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair,
                 isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
-            cmd.CommandText = $"SELECT COUNT(*) FROM Items i {where}";
+            using var connection = Open();
+            using var cmd = Command(connection, $"SELECT COUNT(*) FROM Items i {where}", parameters.ToArray());
             return Convert.ToInt32(await cmd.ExecuteScalarAsync());
         }
 
-        /// <summary>
-        /// The filtered, sorted items from startIndex on; a null count reads the ids alone, all of them.
-        /// </summary>
-        private async Task<(List<ItemDto> items, List<int> ids)> QueryFilteredAsync(int? collectionId, int startIndex, int? count,
-            bool favoritesOnly, string? creatorFilter, string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage,
-            bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds,
-            bool tagUseAnd)
+        private Task<List<ItemDto>> PageFilteredAsync(int? collectionId, int startIndex, int count, bool favoritesOnly,
+            string? creatorFilter, string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage, bool isPerson,
+            bool isHair, bool isTexture, bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds, bool tagUseAnd)
         {
-            using var connection = Open();
-            using var cmd = connection.CreateCommand();
-            var where = BuildItemFilter(cmd, collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair,
+            var parameters = new List<(string name, object? value)> { ("@count", count), ("@start", startIndex) };
+            var where = BuildItemFilter(parameters, collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair,
                 isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
-            var orderBy = BuildOrderBy(sortBy, sortDescending);
-            if (count == null)
-            {
-                cmd.CommandText = $"SELECT i.Id FROM Items i {where} {orderBy}";
-                var ids = new List<int>();
-                using var reader = await cmd.ExecuteReaderAsync();
-                while (await reader.ReadAsync())
-                    ids.Add(reader.GetInt32(0));
-                return (new List<ItemDto>(), ids);
-            }
+            return QueryItemsAsync($"SELECT {ItemColumns} FROM Items i {where} {BuildOrderBy(sortBy, sortDescending)} LIMIT @count OFFSET @start",
+                parameters.ToArray());
+        }
 
-            cmd.CommandText = $"SELECT {ItemColumns} FROM Items i {where} {orderBy} LIMIT @count OFFSET @start";
-            cmd.Parameters.AddWithValue("@count", count.Value);
-            cmd.Parameters.AddWithValue("@start", startIndex);
-            var parameters = cmd.Parameters.Cast<SqliteParameter>().Select(p => (p.ParameterName, p.Value)).ToArray();
-            return (await QueryItemsAsync(cmd.CommandText, parameters!), new List<int>());
+        /// <summary>
+        /// The ids of all filtered items in the list's sorted order.
+        /// </summary>
+        private Task<List<int>> IdsFilteredAsync(int? collectionId, bool favoritesOnly, string? creatorFilter, string? displayNameFilter,
+            string? sortBy, bool sortDescending, bool hasImage, bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene,
+            bool isAtom, bool isImage, List<int>? tagIds, bool tagUseAnd)
+        {
+            var parameters = new List<(string name, object? value)>();
+            var where = BuildItemFilter(parameters, collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair,
+                isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
+            return QueryIdsAsync($"SELECT i.Id FROM Items i {where} {BuildOrderBy(sortBy, sortDescending)}", parameters.ToArray());
         }
 
         /// <summary>
@@ -356,32 +336,32 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
             => CountFilteredAsync(collectionId, favoritesOnly, creatorFilter, displayNameFilter, hasImage, isPerson, isHair, isTexture,
                 isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
 
-        public async Task<List<ItemDto>> GetItemsPagedFilteredAsync(int startIndex, int count, bool favoritesOnly, string? creatorFilter,
+        public Task<List<ItemDto>> GetItemsPagedFilteredAsync(int startIndex, int count, bool favoritesOnly, string? creatorFilter,
             string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage, bool isPerson, bool isHair, bool isTexture,
             bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds, bool tagUseAnd)
-            => (await QueryFilteredAsync(null, startIndex, count, favoritesOnly, creatorFilter, displayNameFilter, sortBy, sortDescending,
-                hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd)).items;
+            => PageFilteredAsync(null, startIndex, count, favoritesOnly, creatorFilter, displayNameFilter, sortBy, sortDescending,
+                hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
 
-        public async Task<List<ItemDto>> GetItemsForCollectionPagedFilteredAsync(int collectionId, int startIndex, int count,
+        public Task<List<ItemDto>> GetItemsForCollectionPagedFilteredAsync(int collectionId, int startIndex, int count,
             bool favoritesOnly, string? creatorFilter, string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage,
             bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds,
             bool tagUseAnd)
-            => (await QueryFilteredAsync(collectionId, startIndex, count, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
-                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd)).items;
+            => PageFilteredAsync(collectionId, startIndex, count, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
+                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd);
 
         public async Task<List<int>> GetFilteredItemIdsRangeAsync(int firstId, int secondId, bool favoritesOnly, string? creatorFilter,
             string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage, bool isPerson, bool isHair, bool isTexture,
             bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds, bool tagUseAnd)
-            => RangeBetween((await QueryFilteredAsync(null, 0, null, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
-                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd)).ids,
+            => RangeBetween(await IdsFilteredAsync(null, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
+                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd),
                 firstId, secondId);
 
         public async Task<List<int>> GetFilteredCollectionItemIdsRangeAsync(int collectionId, int firstId, int secondId,
             bool favoritesOnly, string? creatorFilter, string? displayNameFilter, string? sortBy, bool sortDescending, bool hasImage,
             bool isPerson, bool isHair, bool isTexture, bool isClothing, bool isScene, bool isAtom, bool isImage, List<int>? tagIds,
             bool tagUseAnd)
-            => RangeBetween((await QueryFilteredAsync(collectionId, 0, null, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
-                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd)).ids,
+            => RangeBetween(await IdsFilteredAsync(collectionId, favoritesOnly, creatorFilter, displayNameFilter, sortBy,
+                sortDescending, hasImage, isPerson, isHair, isTexture, isClothing, isScene, isAtom, isImage, tagIds, tagUseAnd),
                 firstId, secondId);
 
         #endregion
@@ -395,34 +375,23 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
                 ("@person", image.IsPerson), ("@hair", image.IsHair), ("@texture", image.IsTexture), ("@clothing", image.IsClothing),
                 ("@scene", image.IsScene), ("@atom", image.IsAtom), ("@image", image.IsImage));
 
-        public async Task<List<ImageRowDto>> GetImagesForItemAsync(int itemId)
-        {
-            using var connection = Open();
-            using var cmd = Command(connection,
-                @"SELECT Id, Name, Path, VarInternalPath, ParentId, IsPerson, IsHair, IsTexture, IsClothing, IsScene, IsAtom, IsImage
-                  FROM Images WHERE ParentId = @id ORDER BY Id", ("@id", itemId));
-            using var reader = await cmd.ExecuteReaderAsync();
-            var list = new List<ImageRowDto>();
-            while (await reader.ReadAsync())
+        public Task<List<ImageRowDto>> GetImagesForItemAsync(int itemId)
+            => QueryAsync(@"SELECT Id, Name, Path, VarInternalPath, ParentId, IsPerson, IsHair, IsTexture, IsClothing, IsScene, IsAtom, IsImage
+                  FROM Images WHERE ParentId = @id ORDER BY Id", reader => new ImageRowDto
             {
-                list.Add(new ImageRowDto
-                {
-                    Id = reader.GetInt32(0),
-                    Name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
-                    Path = reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
-                    VarInternalPath = reader.IsDBNull(3) ? null : reader.GetString(3),
-                    ParentId = reader.GetInt32(4),
-                    IsPerson = reader.GetBoolean(5),
-                    IsHair = reader.GetBoolean(6),
-                    IsTexture = reader.GetBoolean(7),
-                    IsClothing = reader.GetBoolean(8),
-                    IsScene = reader.GetBoolean(9),
-                    IsAtom = reader.GetBoolean(10),
-                    IsImage = reader.GetBoolean(11)
-                });
-            }
-            return list;
-        }
+                Id = reader.GetInt32(0),
+                Name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
+                Path = reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
+                VarInternalPath = reader.IsDBNull(3) ? null : reader.GetString(3),
+                ParentId = reader.GetInt32(4),
+                IsPerson = reader.GetBoolean(5),
+                IsHair = reader.GetBoolean(6),
+                IsTexture = reader.GetBoolean(7),
+                IsClothing = reader.GetBoolean(8),
+                IsScene = reader.GetBoolean(9),
+                IsAtom = reader.GetBoolean(10),
+                IsImage = reader.GetBoolean(11)
+            }, ("@id", itemId));
 
         public Task DeleteImagesForItemAsync(int itemId)
             => ExecuteAsync("DELETE FROM Images WHERE ParentId = @id", ("@id", itemId));
@@ -434,18 +403,9 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
         /// <summary>
         /// Up to <paramref name="limit"/> tags whose name contains the text, ignoring case.
         /// </summary>
-        public async Task<List<tagDto>> SearchTagsAsync(string text, int limit)
-        {
-            using var connection = Open();
-            using var cmd = Command(connection,
-                "SELECT Id, Tag FROM Tags WHERE instr(lower(Tag), lower(@text)) > 0 ORDER BY Tag COLLATE NOCASE LIMIT @limit",
+        public Task<List<tagDto>> SearchTagsAsync(string text, int limit)
+            => QueryTagsAsync("SELECT Id, Tag FROM Tags WHERE instr(lower(Tag), lower(@text)) > 0 ORDER BY Tag COLLATE NOCASE LIMIT @limit",
                 ("@text", text), ("@limit", limit));
-            using var reader = await cmd.ExecuteReaderAsync();
-            var list = new List<tagDto>();
-            while (await reader.ReadAsync())
-                list.Add(new tagDto { Id = reader.GetInt32(0), Tag = reader.GetString(1) });
-            return list;
-        }
 
         /// <summary>
         /// The stored tag of that name, ignoring case, else a new one.
@@ -454,10 +414,7 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
         {
             name = name.Trim();
             await ExecuteAsync("INSERT OR IGNORE INTO Tags (Tag) VALUES (@tag)", ("@tag", name));
-            var id = (await QueryIdsAsync("SELECT Id FROM Tags WHERE Tag = @tag COLLATE NOCASE", ("@tag", name))).First();
-            using var connection = Open();
-            using var cmd = Command(connection, "SELECT Tag FROM Tags WHERE Id = @id", ("@id", id));
-            return new tagDto { Id = id, Tag = (string)(await cmd.ExecuteScalarAsync())! };
+            return (await QueryTagsAsync("SELECT Id, Tag FROM Tags WHERE Tag = @tag COLLATE NOCASE", ("@tag", name))).First();
         }
 
         public async Task AddTagToItemsAsync(int tagId, IEnumerable<int> itemIds)
@@ -473,16 +430,9 @@ CREATE INDEX IF NOT EXISTS IX_Images_ParentId ON Images (ParentId);";
 
         #region collections
 
-        public async Task<List<CollectionDto>> GetAllCollectionsAsync()
-        {
-            using var connection = Open();
-            using var cmd = Command(connection, "SELECT Id, Name, IsAlwaysActive FROM Collections ORDER BY Name COLLATE NOCASE, Id");
-            using var reader = await cmd.ExecuteReaderAsync();
-            var list = new List<CollectionDto>();
-            while (await reader.ReadAsync())
-                list.Add(new CollectionDto { Id = reader.GetInt32(0), Name = reader.GetString(1), IsAlwaysActive = reader.GetBoolean(2) });
-            return list;
-        }
+        public Task<List<CollectionDto>> GetAllCollectionsAsync()
+            => QueryAsync("SELECT Id, Name, IsAlwaysActive FROM Collections ORDER BY Name COLLATE NOCASE, Id",
+                reader => new CollectionDto { Id = reader.GetInt32(0), Name = reader.GetString(1), IsAlwaysActive = reader.GetBoolean(2) });
 
         public Task<int> CreateCollectionAsync(string name)
             => InsertAsync("INSERT INTO Collections (Name) VALUES (@name)", ("@name", name));

@@ -1381,7 +1381,7 @@ namespace VarManager.Components.Pages
                 return;
 
             isScanning = true;
-            int added = 0, skipped = 0;
+            int skipped = 0;
             var addedItems = new List<ItemDto>();
             try
             {
@@ -1408,7 +1408,6 @@ namespace VarManager.Components.Pages
                         continue;
                     }
 
-                    added++;
                     addedItems.Add(item);
                 }
 
@@ -1422,7 +1421,7 @@ namespace VarManager.Components.Pages
                 }
 
                 allCreators = await Db.GetAllCreatorsAsync();
-                scanStatus = $"Scan done: {added} added, {skipped} skipped";
+                scanStatus = $"Scan done: {addedItems.Count} added, {skipped} skipped";
             }
             finally
             {
@@ -1636,31 +1635,31 @@ namespace VarManager.Components.Pages
                 return;
 
             lastMissingDependencies = new List<ItemDto>();
-            var found = new List<int>();
+            var found = new List<ItemDto>();
             var seen = new HashSet<int>(startIds);
-            var level = startIds;
+            var level = new List<ItemDto>();
+            foreach (var id in startIds)
+                if (await Db.GetItemByIdAsync(id) is { } start)
+                    level.Add(start);
+
             for (int d = 0; d < depth && level.Count > 0; d++)
             {
-                var next = new List<int>();
-                foreach (var id in level)
+                var next = new List<ItemDto>();
+                foreach (var depId in level.SelectMany(i => i.Dependencies).Where(seen.Add).ToList())
                 {
-                    var item = await Db.GetItemByIdAsync(id);
-                    foreach (var depId in item?.Dependencies.Where(seen.Add).ToList() ?? new List<int>())
-                    {
-                        var dep = await Db.GetItemByIdAsync(depId);
-                        if (dep == null)
-                            continue;
-                        if (dep.IsExisting)
-                            next.Add(depId);
-                        else
-                            lastMissingDependencies.Add(dep);
-                    }
+                    var dep = await Db.GetItemByIdAsync(depId);
+                    if (dep == null)
+                        continue;
+                    if (dep.IsExisting)
+                        next.Add(dep);
+                    else
+                        lastMissingDependencies.Add(dep);
                 }
                 found.AddRange(next);
                 level = next;
             }
 
-            await Db.AddItemsToCollectionAsync(selectedCollectionId.Value, found);
+            await Db.AddItemsToCollectionAsync(selectedCollectionId.Value, found.Select(i => i.Id));
             isMissingDepsDialogOpen = lastMissingDependencies.Count > 0;
             await ReloadActiveCollectionAsync();
         }
