@@ -11,3 +11,9 @@ window.vmScrollToIndex = function (element, index, itemSize) {
     if (top < container.scrollTop) container.scrollTop = top;
     else if (top + itemSize > container.scrollTop + container.clientHeight) container.scrollTop = top + itemSize - container.clientHeight;
 };
+
+// ItemList handles the arrow keys itself; the browser must not also scroll the list's container.
+document.addEventListener("keydown", function (e) {
+    if (/^Arrow/.test(e.key) && e.target.classList.contains("itemlist-keyboard-wrapper"))
+        e.preventDefault();
+});

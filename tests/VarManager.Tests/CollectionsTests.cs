@@ -271,6 +271,19 @@ namespace VarManager.Tests
         }
 
         [Fact]
+        public async Task ArrowKeysMoveOneStepPastTheFetchedPage()
+        {
+            await Items(Enumerable.Range(100, 120).Select(n => "P" + n).ToArray());
+            page = await RenderItemsPageAsync();
+
+            // The list holds about 110 rows, so the last steps leave the page that it fetched.
+            await Click(Row(0, "P100"));
+            for (int n = 0; n < 112; n++)
+                await Key(ListEl(0), "ArrowDown");
+            page.WaitForAssertion(() => Assert.Equal("P212", page.Find(".preview-title").TextContent));
+        }
+
+        [Fact]
         public async Task AppendAddsThePickedCollection()
         {
             var ids = await Items("Alpha", "Beta", "Gamma");

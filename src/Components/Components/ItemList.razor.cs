@@ -126,13 +126,13 @@ namespace VarManager.Components.Components
             // Calcule l'index global courant
             int currentGlobalIndex;
 
-            // The anchor is found only in the cached page. If it has scrolled out of that page,
-            // the search restarts from global index 0 and not from the anchor.
+            // The anchor is looked up in the cached page. If it has scrolled out of that page,
+            // the global index it had when it was reached is used.
             if (_lastClickedItem != null)
             {
                 // Derniers cliqué : on prend son index dans la page courante + décalage global
                 int localIdx = _currentItems?.FindIndex(i => i.Id == _lastClickedItem.Id) ?? -1;
-                currentGlobalIndex = localIdx >= 0 ? _currentStartIndex + localIdx : 0;
+                currentGlobalIndex = localIdx >= 0 ? _currentStartIndex + localIdx : _lastClickedIndex ?? 0;
             }
             else if (SelectedIds is { Count: 1 })
             {
@@ -143,8 +143,9 @@ namespace VarManager.Components.Components
             }
             else
             {
-                // Rien de sélectionné : on part du début
-                currentGlobalIndex = 0;
+                // Rien de sélectionné : on part du début, le premier item est le premier candidat
+                currentGlobalIndex = -1;
+                delta = 1;
             }
 
             // Only the sign of delta is kept for the skip direction. The first jump still uses the
@@ -182,6 +183,7 @@ namespace VarManager.Components.Components
                     // The reached item becomes the anchor for the next arrow key and for
                     // Shift+click.
                     _lastClickedItem = candidate;
+                    _lastClickedIndex = targetIndex;
 
                     if (SelectedIdsChanged.HasDelegate)
                         await SelectedIdsChanged.InvokeAsync(newSelection);
@@ -306,6 +308,7 @@ namespace VarManager.Components.Components
             // Sélection actuelle (fallback si null)
             var newSet = new HashSet<int>(SelectedIds ?? new HashSet<int>());
 
+            int clickedIdx = _currentItems.FindIndex(i => i.Id == item.Id);
             bool shift = e.ShiftKey;
             bool ctrl = e.CtrlKey || e.MetaKey;
 
@@ -333,6 +336,7 @@ namespace VarManager.Components.Components
 
                 // The anchor moves even when the item was just deselected.
                 _lastClickedItem = item;
+                _lastClickedIndex = clickedIdx >= 0 ? _currentStartIndex + clickedIdx : null;
             }
             else
             {
@@ -341,6 +345,7 @@ namespace VarManager.Components.Components
                 newSet.Add(item.Id);
 
                 _lastClickedItem = item;
+                _lastClickedIndex = clickedIdx >= 0 ? _currentStartIndex + clickedIdx : null;
             }
 
             // Met à jour la sélection
@@ -374,9 +379,9 @@ namespace VarManager.Components.Components
             builder.AddAttribute(1, "class", "itemlist-keyboard-wrapper");
             builder.AddAttribute(2, "tabindex", "0");
             builder.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
-            // Cancels the browser default for every key, including the arrow keys that would
-            // otherwise scroll the container natively.
-            builder.AddEventPreventDefaultAttribute(4, "onkeydown", true);
+            // Keeps the browser defaults (Tab, typing). app.js cancels only the arrow keys, which
+            // would otherwise scroll the container natively.
+            builder.AddEventPreventDefaultAttribute(4, "onkeydown", false);
             // Stops the keys from reaching parent handlers, so the shortcuts fire only here.
             builder.AddEventStopPropagationAttribute(5, "onkeydown", true);
             // The captured div is the element that the JS focus and scroll helpers receive.

@@ -496,6 +496,8 @@ namespace VarManager.Components.Pages
 
             // 2) Tous les fichiers du .var dont le chemin est dans un dossier "Images"
             using var archive = ZipFile.OpenRead(varFilePath);
+            // Entries by their '/' path, whatever the case and separators stored in the archive
+            var entriesByPath = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
             foreach (var varEntry in archive.Entries)
             {
                 // Zip entries with an empty Name are directory entries and carry no data.
@@ -503,6 +505,7 @@ namespace VarManager.Components.Pages
                     continue; // dossier
 
                 var internalPath = varEntry.FullName.Replace('\\', '/');
+                entriesByPath[internalPath] = varEntry;
 
                 // Ne retient que les fichiers d'image situés dans un répertoire "Images"
                 if (!IsAcceptableImageEntry(internalPath))
@@ -517,115 +520,119 @@ namespace VarManager.Components.Pages
             // Images sources extraites temporairement, supprimées une fois les thumbnails générés
             var tmpImages = new List<string>();
 
-            foreach (var entryPath in toExtract)
+            try
             {
-                // GetEntry matches the exact stored name. A declared path whose case or separators
-                // differ from the archive entry is skipped here.
-                var entry = archive.GetEntry(entryPath);
-                if (entry == null)
-                    continue;
-
-                // Sous-dossier de catégorie (Scenes / Person / Hair / Textures / Clothing) sous Images
-                var categoryFolder = GetCategoryFolderFor(entryPath);
-                var targetDir = string.IsNullOrEmpty(categoryFolder)
-                    ? baseImagesDir
-                    : Path.Combine(baseImagesDir, categoryFolder);
-
-                Directory.CreateDirectory(targetDir);
-
-                var fileName = Path.GetFileName(entryPath);
-                var destPath = Path.Combine(targetDir, fileName);
-                // The thumbnail's existence is the marker that an image was already handled. When
-                // it exists, no extraction happens and no new image row is written.
-                var thumbPath = GetThumbnailPath(destPath);
-
-                // Si le thumbnail n'existe pas encore, on extrait l'image dans un fichier temporaire
-                if (!File.Exists(thumbPath))
+                foreach (var entryPath in toExtract)
                 {
-                    // The full image goes to a uniquely named temp file, not to the store. Only
-                    // the thumbnail is kept.
-                    var tempFullPath = Path.Combine(
-                        Path.GetTempPath(),
-                        Guid.NewGuid().ToString("N") + Path.GetExtension(fileName));
-                    tmpImages.Add(tempFullPath);
+                    // A declared path whose case or separators differ from the archive entry still finds it.
+                    var entry = entriesByPath.GetValueOrDefault(entryPath);
+                    if (entry == null)
+                        continue;
 
-                    using (var entryStream = entry.Open())
-                    using (var outStream = File.Create(tempFullPath))
-                    {
-                        await entryStream.CopyToAsync(outStream);
-                    }
+                    // Sous-dossier de catégorie (Scenes / Person / Hair / Textures / Clothing) sous Images
+                    var categoryFolder = GetCategoryFolderFor(entryPath);
+                    var targetDir = string.IsNullOrEmpty(categoryFolder)
+                        ? baseImagesDir
+                        : Path.Combine(baseImagesDir, categoryFolder);
 
-                    // Lancer la génération de thumbnail en parallèle
+                    Directory.CreateDirectory(targetDir);
+
+                    var fileName = Path.GetFileName(entryPath);
+                    var destPath = Path.Combine(targetDir, fileName);
+                    // The thumbnail's existence is the marker that an image was already handled. When
+                    // it exists, no extraction happens and no new image row is written.
+                    var thumbPath = GetThumbnailPath(destPath);
+
+                    // Si le thumbnail n'existe pas encore, on extrait l'image dans un fichier temporaire
                     if (!File.Exists(thumbPath))
                     {
-                        var src = tempFullPath;
-                        var thumb = thumbPath;
-                        // The dimensions are read on the calling thread before Task.Run, so the
-                        // background work does not read the page's preset.
-                        var (maxWidth, maxHeight) = GetThumbnailDimensions();
-                        thumbTasks.Add(Task.Run(() =>
+                        // The full image goes to a uniquely named temp file, not to the store. Only
+                        // the thumbnail is kept.
+                        var tempFullPath = Path.Combine(
+                            Path.GetTempPath(),
+                            Guid.NewGuid().ToString("N") + Path.GetExtension(fileName));
+                        tmpImages.Add(tempFullPath);
+
+                        using (var entryStream = entry.Open())
+                        using (var outStream = File.Create(tempFullPath))
                         {
-                            try
+                            await entryStream.CopyToAsync(outStream);
+                        }
+
+                        // Lancer la génération de thumbnail en parallèle
+                        if (!File.Exists(thumbPath))
+                        {
+                            var src = tempFullPath;
+                            var thumb = thumbPath;
+                            // The dimensions are read on the calling thread before Task.Run, so the
+                            // background work does not read the page's preset.
+                            var (maxWidth, maxHeight) = GetThumbnailDimensions();
+                            thumbTasks.Add(Task.Run(() =>
                             {
-                                GenerateThumbnail(src, thumb, maxWidth, maxHeight);
-                            }
-                            catch
-                            {
-                                // Erreur de génération de thumbnail ignorée pour ne pas bloquer l'extraction
-                            }
-                        }));
+                                try
+                                {
+                                    GenerateThumbnail(src, thumb, maxWidth, maxHeight);
+                                }
+                                catch
+                                {
+                                    // Erreur de génération de thumbnail ignorée pour ne pas bloquer l'extraction
+                                }
+                            }));
+                        }
+
+                        ComputeImageFlags(
+                            entryPath,
+                            out var isPerson,
+                            out var isHair,
+                            out var isTexture,
+                            out var isClothing,
+                            out var isScene,
+                            out var isAtom,
+                            out var isImage);
+
+                        var rv = new ImageRowDto
+                        {
+                            Name = fileName,
+                            Path = thumbPath, // on stocke le chemin du thumbnail pour l'affichage
+                            VarInternalPath = entry.FullName, // nom exact, relu par GetEntry pour l'image pleine
+                            ParentId = item.Id,
+                            IsPerson = isPerson,
+                            IsHair = isHair,
+                            IsTexture = isTexture,
+                            IsClothing = isClothing,
+                            IsScene = isScene,
+                            IsAtom = isAtom,
+                            IsImage = isImage
+                        };
+
+                        // The row is written before the thumbnail task finishes, so a row can exist
+                        // for a thumbnail that was never produced.
+                        await Db.CreateImageAsync(rv);
                     }
+                }
+            }
+            finally
+            {
+                // On attend la fin de toutes les générations de thumbnail lancées pour ce package
+                if (thumbTasks.Count > 0)
+                {
+                    // The temp files must outlive every thumbnail task, so the delete loop below runs
+                    // only after all the tasks have completed.
+                    await Task.WhenAll(thumbTasks);
+                }
 
-                    ComputeImageFlags(
-                        entryPath,
-                        out var isPerson,
-                        out var isHair,
-                        out var isTexture,
-                        out var isClothing,
-                        out var isScene,
-                        out var isAtom,
-                        out var isImage);
-
-                    var rv = new ImageRowDto
+                // Nettoyage des images temporaires
+                foreach (var tmp in tmpImages)
+                {
+                    try
                     {
-                        Name = fileName,
-                        Path = thumbPath, // on stocke le chemin du thumbnail pour l'affichage
-                        VarInternalPath = entryPath,
-                        ParentId = item.Id,
-                        IsPerson = isPerson,
-                        IsHair = isHair,
-                        IsTexture = isTexture,
-                        IsClothing = isClothing,
-                        IsScene = isScene,
-                        IsAtom = isAtom,
-                        IsImage = isImage
-                    };
-
-                    // The row is written before the thumbnail task finishes, so a row can exist
-                    // for a thumbnail that was never produced.
-                    await Db.CreateImageAsync(rv);
-                }
-            }
-
-            // On attend la fin de toutes les générations de thumbnail lancées pour ce package
-            if (thumbTasks.Count > 0)
-            {
-                // The temp files must outlive every thumbnail task, so the delete loop below runs
-                // only after all the tasks have completed.
-                await Task.WhenAll(thumbTasks);
-            }
-
-            // Nettoyage des images temporaires
-            foreach (var tmp in tmpImages)
-            {
-                try
-                {
-                    if (File.Exists(tmp))
-                        File.Delete(tmp);
-                }
-                catch
-                {
-                    // Fichier temporaire non supprimé : ignoré
+                        if (File.Exists(tmp))
+                            File.Delete(tmp);
+                    }
+                    catch
+                    {
+                        // Fichier temporaire non supprimé : ignoré
+                    }
                 }
             }
         }
