@@ -308,7 +308,8 @@ namespace VarManager.Components.Components
             // Sélection actuelle (fallback si null)
             var newSet = new HashSet<int>(SelectedIds ?? new HashSet<int>());
 
-            int clickedIdx = _currentItems.FindIndex(i => i.Id == item.Id);
+            // Global index of the clicked row, which the arrow keys fall back on once its page is gone.
+            int? clickedIndex = _currentItems.FindIndex(i => i.Id == item.Id) is var idx and >= 0 ? _currentStartIndex + idx : null;
             bool shift = e.ShiftKey;
             bool ctrl = e.CtrlKey || e.MetaKey;
 
@@ -336,7 +337,7 @@ namespace VarManager.Components.Components
 
                 // The anchor moves even when the item was just deselected.
                 _lastClickedItem = item;
-                _lastClickedIndex = clickedIdx >= 0 ? _currentStartIndex + clickedIdx : null;
+                _lastClickedIndex = clickedIndex;
             }
             else
             {
@@ -345,7 +346,7 @@ namespace VarManager.Components.Components
                 newSet.Add(item.Id);
 
                 _lastClickedItem = item;
-                _lastClickedIndex = clickedIdx >= 0 ? _currentStartIndex + clickedIdx : null;
+                _lastClickedIndex = clickedIndex;
             }
 
             // Met à jour la sélection
