@@ -90,7 +90,7 @@ namespace VarManager.Components.Pages
                 var packageName = GetString(root, "packageName");
                 var description = GetString(root, "description");
                 var instructions = GetString(root, "instructions");
-                var promoLocalLink = GetString(root, "promotionalLink");
+                var promotionalLink = GetString(root, "promotionalLink");
                 // The version comes from the file name, not from meta.json.
                 var version = ExtractVersionFromVarPath(varFilePath);
 
@@ -107,7 +107,7 @@ namespace VarManager.Components.Pages
                     Description = description,
                     Instructions = instructions,
                     Version = version,
-                    PromotionalLink = promoLocalLink,
+                    PromotionalLink = promotionalLink,
                     IsExisting = true,
                     IsActivated = false,
                     IsFavorite = false,
@@ -590,7 +590,7 @@ namespace VarManager.Components.Pages
                             out var isAtom,
                             out var isImage);
 
-                        var rv = new ImageRowDto
+                        var imageRow = new ImageRowDto
                         {
                             Name = fileName,
                             Path = thumbPath, // on stocke le chemin du thumbnail pour l'affichage
@@ -607,7 +607,7 @@ namespace VarManager.Components.Pages
 
                         // The row is written before the thumbnail task finishes, so a row can exist
                         // for a thumbnail that was never produced.
-                        await Db.CreateImageAsync(rv);
+                        await Db.CreateImageAsync(imageRow);
                     }
                 }
             }
@@ -748,7 +748,7 @@ namespace VarManager.Components.Pages
                         out var isAtom,
                         out var isImage);
 
-                    var rv = new ImageRowDto
+                    var imageRow = new ImageRowDto
                     {
                         Name = fileName,
                         Path = destPath,
@@ -762,7 +762,7 @@ namespace VarManager.Components.Pages
                         IsImage = isImage
                     };
 
-                    await Db.CreateImageAsync(rv);
+                    await Db.CreateImageAsync(imageRow);
                 }
             }
 
@@ -1169,7 +1169,7 @@ namespace VarManager.Components.Pages
         /// <summary>
         /// The column that already sorts the list flips its direction; another column sorts ascending.
         /// </summary>
-        protected async Task SotrBy(string column, bool isAllList)
+        protected async Task SortBy(string column, bool isAllList)
         {
             if (isAllList)
             {
