@@ -160,7 +160,7 @@ namespace VarManager.Components.Components
                 var req = new ItemsProviderRequest(
                     startIndex: targetIndex,
                     count: 1,
-                    cancellationToken: System.Threading.CancellationToken.None);
+                    cancellationToken: CancellationToken.None);
 
                 var result = await ItemsProvider(req);
                 var candidate = result.Items?.FirstOrDefault();

@@ -11,7 +11,7 @@ namespace VarManager.Components.Components
     /// can bind it two-way. After any edit that changes a filter, FiltersChanged fires so the
     /// parent can re-run its query.
     /// </summary>
-    public class ItemsFilterToolbar : Microsoft.AspNetCore.Components.ComponentBase
+    public class ItemsFilterToolbar : ComponentBase
     {
         /// <summary>
         /// Local UI state only, never reported to the parent. It is reset after a creator is picked
@@ -127,10 +127,10 @@ namespace VarManager.Components.Components
         public EventCallback FiltersChanged { get; set; }
 
         [Parameter]
-        public EventCallback<Microsoft.AspNetCore.Components.ChangeEventArgs> TagFilterInputChanged { get; set; }
+        public EventCallback<ChangeEventArgs> TagFilterInputChanged { get; set; }
 
         [Parameter]
-        public EventCallback<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs> TagFilterKeyDown { get; set; }
+        public EventCallback<KeyboardEventArgs> TagFilterKeyDown { get; set; }
         
         #endregion
 

@@ -3,16 +3,10 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection.Metadata;
-using System.Runtime.InteropServices.ComTypes;
-using System.Runtime.Intrinsics;
 using System.Text.Json;
 using System.Threading.Tasks;
 using VarManager.Shared.dto;
-using Size = System.Drawing.Size;
 
 namespace VarManager.Components.Pages
 {

@@ -57,8 +57,8 @@ namespace VarManager.Components.Pages
 
             // No specific version requested => use latest version, like "latest" behavior.
             if (string.IsNullOrWhiteSpace(requested)
-                || string.Equals(requested, "latest", System.StringComparison.OrdinalIgnoreCase)
-                || string.Equals(requested, "none", System.StringComparison.OrdinalIgnoreCase))
+                || string.Equals(requested, "latest", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(requested, "none", StringComparison.OrdinalIgnoreCase))
             {
                 return SelectLatestVersionItem(candidates);
             }
@@ -66,7 +66,7 @@ namespace VarManager.Components.Pages
             // Specific version requested: try to find exact match; fallback to latest known one.
             var exact = candidates.FirstOrDefault(i =>
                 !string.IsNullOrWhiteSpace(i.Version)
-                && string.Equals(i.Version, requested, System.StringComparison.OrdinalIgnoreCase));
+                && string.Equals(i.Version, requested, StringComparison.OrdinalIgnoreCase));
 
             if (exact != null)
                 return exact;
@@ -562,8 +562,6 @@ namespace VarManager.Components.Pages
                         // Lancer la génération de thumbnail en parallèle
                         if (!File.Exists(thumbPath))
                         {
-                            var src = tempFullPath;
-                            var thumb = thumbPath;
                             // The dimensions are read on the calling thread before Task.Run, so the
                             // background work does not read the page's preset.
                             var (maxWidth, maxHeight) = GetThumbnailDimensions();
@@ -571,7 +569,7 @@ namespace VarManager.Components.Pages
                             {
                                 try
                                 {
-                                    GenerateThumbnail(src, thumb, maxWidth, maxHeight);
+                                    GenerateThumbnail(tempFullPath, thumbPath, maxWidth, maxHeight);
                                 }
                                 catch
                                 {
@@ -722,14 +720,12 @@ namespace VarManager.Components.Pages
                     // Lancer la génération de thumbnail en parallèle
                     if (!File.Exists(thumbPath))
                     {
-                        var src = destPath;
-                        var thumb = thumbPath;
                         var (maxWidth, maxHeight) = GetThumbnailDimensions();
                         thumbTasks.Add(Task.Run(() =>
                         {
                             try
                             {
-                                GenerateThumbnail(src, thumb, maxWidth, maxHeight);
+                                GenerateThumbnail(destPath, thumbPath, maxWidth, maxHeight);
                             }
                             catch
                             {
