@@ -16,7 +16,7 @@ namespace VarManager.Components.Pages
 
         private static void GenerateThumbnail(string sourcePath, string thumbPath, int maxWidth, int maxHeight)
         {
-            using var img = System.Drawing.Image.FromFile(sourcePath);
+            using var img = Image.FromFile(sourcePath);
 
             int w = img.Width;
             int h = img.Height;
@@ -42,10 +42,9 @@ namespace VarManager.Components.Pages
             var jpegCodec = GetJpegEncoder();
             if (jpegCodec != null)
             {
-                var q = System.Drawing.Imaging.Encoder.Quality;
                 using var ep = new EncoderParameters(1);
                 // Quality takes a long value; 80 sets a fixed JPEG quality for every thumbnail.
-                ep.Param[0] = new EncoderParameter(q, 80L);
+                ep.Param[0] = new EncoderParameter(Encoder.Quality, 80L);
                 bmp.Save(thumbPath, jpegCodec, ep);
             }
             else

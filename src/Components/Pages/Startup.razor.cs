@@ -23,7 +23,7 @@ namespace VarManager.Components.Pages
         {
             // The database file sits in the app data folder; the connection string is built here,
             // but no connection is opened in this component.
-            dbPath = System.IO.Path.Combine(FileSystem.AppDataDirectory, "vardb.db");
+            dbPath = Path.Combine(FileSystem.AppDataDirectory, "vardb.db");
             // Create connection string
             connectionString = $"Data Source={dbPath}";
             return base.OnInitializedAsync();
